@@ -1,0 +1,95 @@
+using ZaldaDorASKClientLibrary.ZaldaDor;
+using Jose;
+using Newtonsoft.Json;
+using System;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using Hardware.Info;
+using SQLite;
+using static Spectre.Console.AnsiConsole;
+using Spectre.Console;
+ 
+namespace JaldaNix
+{
+ public partial class JWT
+    {
+        private string FetchDynamicUSERIDFromAuthzServer()
+        {
+              string result = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+            dynamic payload = null;
+            bool retry = false;
+            string logintoken = "";
+            string tokenserver = "";
+            string sharedkey = "";
+            string uak = "";
+
+            try
+            {
+                payload = JsonConvert.DeserializeObject(result);
+                logintoken = GetLoginTokenFromJWT(sessiontoken);
+                tokenserver = payload["tokenserver"];
+                sharedkey = payload["tokenserversharedkey"];
+                uak = payload["uak"];
+            }
+            catch
+            {
+                payload = null;
+                retry = true;
+            }
+
+         
+
+            if (retry != true)
+            {
+                string useremail = "Authenticated User Claim|" + payload["useremail"];
+
+                var encryptid = HEClient.EncryptMessageUsingUAK(tokenserver, useremail, uak, sharedkey);
+
+                if (encryptid != "")
+                {
+                    ClearAllPayloadItems();
+                    AddPayloadItem("ClientID", clientid);
+                    AddPayloadItem("User", payload["useremail"]);
+                    AddPayloadItem("EncryptedClaim", encryptid);
+                    AddPayloadItem("Request", "fetch-masked-id");
+                    AddPayloadItem("ProtectionHash", protectionhash);
+                    AddPayloadItem("ClientScope", FetchClientScope());
+
+                    string jwtTosend = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), sharedkey, clientid, Get512Hash(logintoken));
+
+                    string httpResult = "";
+                    for(var retrycount= 0; httpResult =="" && retrycount < 2; retrycount++)
+                    {
+                        httpResult = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-userid", jwtTosend, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                        if(httpResult == "")
+                        {
+                            Thread.Sleep(3000);
+                        }
+                    }
+
+                    try
+                    {
+                        payload = JsonConvert.DeserializeObject(ValidateTokenUsingSharedKey(httpResult, sharedkey));
+                        return payload["BODY"].ToString();
+                    }
+                    catch
+                    {
+                        return httpResult;
+                    }
+                }
+                else
+                {
+                    return "Error!! Problem during Encryption, Contact Support";
+                }
+            }
+
+            else
+            { 
+                return "Error!! There is a problem with your ZaldaDor Session, Create a new ZaldaDor Session or Contact Support";
+            }
+        }
+
+
+    }
+}
