@@ -236,7 +236,6 @@ namespace JaldaNix
             }
 
             byte[] output = new byte[120];
-            byte[] actualoutput = new byte[118];
 
             try
             {
@@ -244,8 +243,10 @@ namespace JaldaNix
 
                 Array.ConstrainedCopy(inputBuffer, inputOffset, input, 0, inputCount);
 
-                output = _session.EncryptBinaryDataToDestination(input, _destination);
+                output = _session.DecryptBinaryDataFromDestination(input, _destination);
 
+                // As in TransformBlock, the last two bytes of the decrypted result are dropped.
+                byte[] actualoutput = new byte[output.Length - 2];
                 Array.ConstrainedCopy(output, 0, actualoutput, 0, (output.Length-2));
 
                 return actualoutput;
@@ -334,7 +335,7 @@ namespace JaldaNix
             if (!String.IsNullOrEmpty(providertype.ToString()) && providertype.ToString() == "ZaldaDor-Encrypted" || RuntimeInformation.OSDescription.ToString() == "Browser")
             {
 
-                ICryptoTransform decryptor = new CreateDecryptor(ref _session, _destination);
+                ICryptoTransform decryptor = new CreateDecryptorStrong(ref _session, _destination);
 
                 //Create the streams used for decryption. 
                 using (MemoryStream msDecrypt = new MemoryStream())
@@ -380,7 +381,7 @@ namespace JaldaNix
             if (session == null) throw new ArgumentNullException("session");
             if (session.handlerdestination == null) throw new ArgumentNullException("handlerdestination");
 
-            ICryptoTransform encryptor1 = new CreateEncryptor(ref session, session.handlerdestination);
+            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, session.handlerdestination);
 
             using (MemoryStream msEncrypt = new MemoryStream())
             {
@@ -405,7 +406,7 @@ namespace JaldaNix
             if (destination == null) throw new ArgumentNullException("destination");
             if (session == null) throw new ArgumentNullException("session");
 
-            ICryptoTransform encryptor1 = new CreateEncryptor(ref session, destination);
+            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, destination);
 
             using (MemoryStream msEncrypt = new MemoryStream())
             {
@@ -441,7 +442,7 @@ namespace JaldaNix
             if (session == null) throw new ArgumentNullException("session");
             if (session.handlerdestination == null) throw new ArgumentNullException("handlerdestination");
 
-            ICryptoTransform encryptor1 = new CreateEncryptor(ref session, session.handlerdestination);
+            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, session.handlerdestination);
             using (MemoryStream msEncrypt = new MemoryStream())
             {
                 using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor1, CryptoStreamMode.Write))
@@ -476,7 +477,7 @@ namespace JaldaNix
             if (session == null) throw new ArgumentNullException("session");
             if (destination == null) throw new ArgumentNullException("destination");
 
-            ICryptoTransform encryptor1 = new CreateEncryptor(ref session, destination);
+            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, destination);
             using (MemoryStream msEncrypt = new MemoryStream())
             {
                 using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor1, CryptoStreamMode.Write))

@@ -28,7 +28,7 @@ namespace JaldaNix
                     {
                         var securityToken = new JwtSecurityTokenHandler().ReadToken(token) as JwtSecurityToken;
 
-                        string SharedKey = FetchNonPersistantSharedKey(GetResourceNameFromJWT(token), GetKGTFromJWT(token));
+                        string SharedKey = FetchSharedKey(GetResourceNameFromJWT(token), GetKGTFromJWT(token));
 
 
                         if (SharedKey != "")
@@ -168,6 +168,7 @@ namespace JaldaNix
                     _payload.Add("issemail", source);
                     _payload.Add("audemail", destination);
                     string randompassword = FetchRandomPassword();
+                    _payload.Add("signingkeyhash", Get512EncodedHash(randompassword));
                     string PayLoad = JsonConvert.SerializeObject(_payload); // Convert the Dictionary to JSON implementation for future Use...
 
                     Dictionary<string, object> payload = new Dictionary<string, object>();
@@ -224,7 +225,7 @@ namespace JaldaNix
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", client);
                 string authmsg = CreateEncryptedJWTTokenUsingSharedKey("auth.vendor.example", 2, kgt, authsharedkey);
-                string SendData = PerformHttpWebRequest(selflogintoken, "https://api.vendor.example/fetch-auth-clientsk", authmsg, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                string SendData = PerformHttpWebRequest(selflogintoken, vendorserviceurl + "/fetch-auth-clientsk", authmsg, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 string Outerlayersk = ValidateTokenUsingSharedKey(SendData, authsharedkey);
 
                 if (Outerlayersk.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey"))
@@ -251,7 +252,7 @@ namespace JaldaNix
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", client);
                 string authmsg = CreateEncryptedJWTTokenUsingSharedKey("auth.vendor.example", 2, kgt, authsharedkey);
-                string SendData = PerformHttpWebRequest(selflogintoken, "https://api.vendor.example/fetch-auth-clientsk", authmsg, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                string SendData = PerformHttpWebRequest(selflogintoken, vendorserviceurl + "/fetch-auth-clientsk", authmsg, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 string Outerlayersk = ValidateTokenUsingSharedKey(SendData, authsharedkey);
 
                 if (Outerlayersk.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey"))

@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Spectre.Console;
-using DustInTheWind.ConsoleTools.Controls;
 using System.IO.IsolatedStorage;
 
 namespace JaldaNix

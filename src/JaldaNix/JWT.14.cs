@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using ZaldaDorASKClientLibrary;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using ExtensionMethods;
 using System.IdentityModel.Tokens.Jwt;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Cryptography.X509Certificates;

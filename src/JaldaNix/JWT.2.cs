@@ -1,9 +1,7 @@
-using ZaldaDor_ASK_Client;
 using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using jose;
 using System.IO.Compression;
 using System.Security.Cryptography.Pkcs;
 using Newtonsoft.Json;
@@ -30,7 +28,7 @@ namespace JaldaNix
                 dynamic sender = conversationmembers["SENDER"].ToString().ToLower();
                 dynamic receiver = conversationmembers["RECEIVER"].ToString().ToLower();
                 dynamic chatdata = conversationmembers["BODY"].ToString();
-                if (sender == "auth.identity-provider.example" && receiver == Issuer.ToLower().Trim())
+                if (sender == "auth.tokenservice.example" && receiver == Issuer.ToLower().Trim())
                 {
                     var Expirydatetimestamp = chatdata.Split("|")[5].ToString();
                     long Epoch2 = 0;

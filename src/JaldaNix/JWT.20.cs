@@ -26,7 +26,7 @@ namespace JaldaNix
                 String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
                 // Blocks on the async request. Any exception it raises is caught below and
                 // reported as "".
-                String response = PerformHttpWebRequest(selflogintoken, "https://api.zaldador.example/check-client-scopes", zipjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                String response = PerformHttpWebRequest(selflogintoken, zaldadorserviceurl + "/check-client-scopes", zipjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 string output = ValidateTokenUsingSharedKey(response, authsharedkey);
                 // The reply must contain both the approval marker and the service name somewhere
                 // in its validated text before BODY is read.
@@ -101,7 +101,7 @@ namespace JaldaNix
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", bodymsg);
                 String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
-                String response = PerformHttpWebRequest(selflogintoken, "https://api.zaldador.example/get-externalid", zipjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                String response = PerformHttpWebRequest(selflogintoken, zaldadorserviceurl + "/get-externalid", zipjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 string output = ValidateTokenUsingSharedKey(response, authsharedkey);
                 // Only the marker is checked here, not the service name.
                 if (output.Contains("EXTERNAL-TS-ASK-WITH-SecretSharedkey"))

@@ -401,7 +401,7 @@ namespace JaldaNix
             }
 
             issuedat = (long)Math.Round((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalMinutes);
-            string sharedkey = FetchSharedKeyDirect(Audience, issuedat);
+            string sharedkey = FetchSharedKey(Audience, issuedat);
             long kgt = issuedat;
 
 

@@ -1,4 +1,3 @@
-using ZaldaDorASKClient;
 using Newtonsoft.Json;
 using System;
 using System.IdentityModel.Tokens.Jwt;
@@ -55,7 +54,7 @@ namespace JaldaNix
                             var measured_metric_string = body.Split("|")[1].ToString();
                             var hashofauthdata = body.Split("|")[3].ToString();
                             var add = Get512Hash(hashofverifier.Trim() + hashofauthdata.ToLower().Trim() + GenerateCodeChallenge(code_verifier.ToString()).ToLower().Trim() + bearertoken.ToString().Split("|")[4].ToLower().Trim() + measured_metric_string.Trim());
-                            if (add == hasheddata)
+                            if (add.ToLower() == hasheddata)
                             {
                                 encrypted = Convert.ToBase64String(AES_Fast_Decrypt(code_verifier.Trim() + body.Split("|")[4].ToString() + code_verifier.Trim(), encrypteddata));
                             }
@@ -71,7 +70,7 @@ namespace JaldaNix
                             var measured_metric_string = body.Split("|")[1].ToString();
                             var hashofauthdata = body.Split("|")[3].ToString();
                             var add = Get512Hash(hashofverifier.Trim() + hashofauthdata.ToLower().Trim() + bearertoken.ToString().Split("|")[4].ToLower().Trim() + measured_metric_string.Trim());
-                            if (add == hasheddata)
+                            if (add.ToLower() == hasheddata)
                             {
                                 encrypted = Convert.ToBase64String(AES_Default_Decrypt(body.Split("|")[4].ToString().Trim(), encrypteddata));
                             }

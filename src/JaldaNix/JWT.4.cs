@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using ZaldaDorASKClientLibrary.ZaldaDor;
-using DustInTheWind.ConsoleTools.Controls;
 using Timer = System.Timers.Timer;
 using System.Timers;
 using DeviceId;

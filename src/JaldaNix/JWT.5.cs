@@ -18,7 +18,6 @@ using ZaldaDorASKClientLibrary.ZaldaDor;
 using Jose;
 using System.Security.Cryptography.Pkcs;
 using System.Reflection;
-using PasswordGenerator;
 using System.Threading;
 
 

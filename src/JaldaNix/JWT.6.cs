@@ -217,7 +217,7 @@ namespace JaldaNix
                 // Assembly.FullName has the form "Name, Version=a.b.c.d, Culture=...,
                 // PublicKeyToken=...". Its second comma-separated part is the "Version=..." text,
                 // and its hash is passed as the first argument.
-                retvalue = await PerformHttpWebRequest(Get512Hash((assembly.FullName.ToString().Split(','))[1].Trim()), "https://api.vendor.example/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", reshash), "").ConfigureAwait(false);
+                retvalue = await PerformHttpWebRequest(Get512Hash((assembly.FullName.ToString().Split(','))[1].Trim()), vendorserviceurl + "/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", reshash), "").ConfigureAwait(false);
             }
             else
             {
@@ -226,7 +226,7 @@ namespace JaldaNix
                 // returns, even if it is empty again.
                 asmsharedkey = "";
                 reshash = await GetASMSharedKey();
-                retvalue = await PerformHttpWebRequest(Get512Hash((assembly.FullName.ToString().Split(','))[1].Trim()), "https://api.vendor.example/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", reshash), "").ConfigureAwait(false);
+                retvalue = await PerformHttpWebRequest(Get512Hash((assembly.FullName.ToString().Split(','))[1].Trim()), vendorserviceurl + "/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", reshash), "").ConfigureAwait(false);
             }
             // An empty reply is read as the server being unreachable (-8).
             if (retvalue != "")
@@ -249,8 +249,9 @@ namespace JaldaNix
                         //can't fetch the properties inside this client JWT
                         return "-1";
                     }
-                    // On success the raw client token is returned, not "Ok". Callers tell failure
-                    // apart by the negative code strings.
+                    // On success the raw client token is kept as this session's token and
+                    // returned, not "Ok". Callers tell failure apart by the negative code strings.
+                    sessiontoken = retvalue;
                     return retvalue;
                 }
                 else

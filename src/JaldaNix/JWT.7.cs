@@ -27,7 +27,7 @@ namespace JaldaNix
             try
             {
                 jsonpayload = JsonConvert.DeserializeObject(PayloadToken);
-                clientscope = jsonpayload["Scopes"].Replace("\r\n", "");
+                clientscope = ((string)jsonpayload["Scopes"]).Replace("\r\n", "");
                 return clientscope;
             }
             catch
@@ -178,7 +178,7 @@ namespace JaldaNix
                             var JWTReadToken = token;
                             var JWTHandler = new JwtSecurityTokenHandler();
                             JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
-                            string ServerFetchedSharedKey = FetchSharedKeyDirect(GetResourceNameFromJWT(token), GetKGTFromJWT(token));
+                            string ServerFetchedSharedKey = FetchSharedKey(GetResourceNameFromJWT(token), GetKGTFromJWT(token));
 
                             if (ServerFetchedSharedKey != "")
                             {

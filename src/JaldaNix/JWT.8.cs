@@ -14,7 +14,6 @@ using System.Reflection;
 using Newtonsoft.Json;
 using System.IdentityModel.Tokens.Jwt;
 
-using ZaldaDorASKClientLibrary.CQS.Commands;
 
 using Jose;
 

@@ -16,8 +16,6 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using DeviceId.Linux;
-using DeviceId.Mac;
 
 namespace JaldaNix
 {

@@ -1,7 +1,4 @@
 using ZaldaDorASKClientLibrary.ZaldaDor;
-using ZaldaDorASKClientLibrary.Scrambler;
-using ZaldaDorASKClientLibrary.Support;
-using jose;
 using Newtonsoft.Json;
 using System;
 

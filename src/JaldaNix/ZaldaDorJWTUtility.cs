@@ -14,10 +14,8 @@ using Newtonsoft.Json.Linq;
 
 using SQLite;
 using Spectre.Console;
-using PasswordGenerator;
 
 
-using ZaldaDorASKClient;
 
 using QRCoder;
 

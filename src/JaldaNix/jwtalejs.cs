@@ -17,23 +17,17 @@ namespace JaldaNix
     public partial class JWT
     {
         Dictionary<string, Object> _payload;
-        public ZaldaDorASKClientLibrary.ZaldaDor.ASKClient HEClient;
         ZaldaDorASKClientLibrary.ZaldaDor.ASKClient InternalHEClient;
         ZaldaDorASKClientLibrary.ZaldaDor.ASKClient InternalHEClient2;
-        string Issuer;
         long issuedat;
         string databasePath;
         private SQLiteConnection dbconn;
-        Dictionary<string, string> captchas;
         Dictionary<string, string> destinationkeys;
         public Dictionary<string, string> pkcelist;
-        string selectedcaptcha;
-        string dynamicuserid;
         string clientid;
         string tokenserverurl;
         List<string> tokenserverurls;
         string clientcode;
-        string sessiontoken;
         string codeverifier;
         string codechallenge;
         string captchacode;

@@ -3,7 +3,6 @@ using DeviceId;
 using System.Linq;
 using System.Net.Http;
 
-using DeviceId.Exceptions;
 
 namespace ZaldaDor
 {

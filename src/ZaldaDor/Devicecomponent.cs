@@ -4,10 +4,8 @@ using System.Security.Cryptography;
 using System.Net.Sockets;
 
 using System.Text;
-using static ZaldaDor.ZaldaDorJwtTS;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json.Linq;
-using static ZaldaDor.SdsApiFunctions;
 using System.Data;
 
 namespace ZaldaDor
