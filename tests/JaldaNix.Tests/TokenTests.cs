@@ -33,6 +33,26 @@ namespace JaldaNix.Tests
         }
 
         [Fact]
+        public void EachCredentialFormNamesTheIssuerOfItsTokens()
+        {
+            var client = new JWT("test-client", "http://127.0.0.1:9");
+            Assert.Throws<NullReferenceException>(() => client.EnableDirect());
+            var beta = Resource("beta.example");
+
+            client.SetZaldaDorCredentials("login", "alpha.example", "password", "api-key");
+            client.EnableDirect();
+            client.ClearAllPayloadItems();
+            string token = client.CreateEncryptedJWTToken("beta.example", 5);
+            Assert.Equal("alpha.example", beta.GetResourceNameFromJWT(token));
+            Assert.StartsWith("{", beta.ValidateTokenDirect(token));
+
+            client.SetZaldaDorCredentials("login", "gamma.example", "alice@example.com", "password", "api-key");
+            client.SetZaldaDor2Credentials("login", "delta.example", "alice@example.com", "password");
+            client.ClearAllPayloadItems();
+            Assert.Equal("delta.example", beta.GetResourceNameFromJWT(client.CreateEncryptedJWTToken("beta.example", 5)));
+        }
+
+        [Fact]
         public void ResourceTokenValidatesOnlyAtItsAudience()
         {
             var alpha = Resource("alpha.example");
