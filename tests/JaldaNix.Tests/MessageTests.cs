@@ -123,8 +123,9 @@ namespace JaldaNix.Tests
                 while (destination.IsListening)
                 {
                     HttpListenerContext context = await destination.GetContextAsync();
-                    string path = b.DecryptTextMessage(WebUtility.UrlDecode(context.Request.RawUrl.Substring(1).Replace("!", "%")));
-                    string sender = b.FetchEncryptedUserIDFromMessage(WebUtility.UrlDecode(context.Request.RawUrl.Substring(1).Replace("!", "%")));
+                    string message = WebUtility.UrlDecode(context.Request.RawUrl.Substring(1).Replace("!", "%"));
+                    string path = b.DecryptTextMessage(message);
+                    string sender = b.FetchEncryptedUserIDFromMessage(message);
                     var body = new MemoryStream();
                     context.Request.InputStream.CopyTo(body);
                     byte[] answer = Encoding.UTF8.GetBytes(Body(path).Split(" :")[1] + " got " + Encoding.UTF8.GetString(Transform(new CreateDecryptorStrong(ref b, sender), body.ToArray())));
