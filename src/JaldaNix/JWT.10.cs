@@ -154,6 +154,9 @@ namespace JaldaNix
                     _payload.Remove("nbf");
                     _payload.Remove("exp");
                     _payload.Remove("kgt");
+                    _payload.Remove("signingkeyhash");
+                    _payload.Remove("issemail");
+                    _payload.Remove("audemail");
                 }
                 catch
                 {

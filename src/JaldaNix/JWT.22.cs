@@ -66,6 +66,7 @@ namespace JaldaNix
                 _payload.Remove("nbf");
                 _payload.Remove("exp");
                 _payload.Remove("kgt");
+                _payload.Remove("signingkeyhash");
             }
             catch
             {
@@ -148,6 +149,7 @@ namespace JaldaNix
                 _payload.Remove("nbf");
                 _payload.Remove("exp");
                 _payload.Remove("kgt");
+                _payload.Remove("signingkeyhash");
             }
             catch
             {
@@ -229,6 +231,7 @@ namespace JaldaNix
                 _payload.Remove("nbf");
                 _payload.Remove("exp");
                 _payload.Remove("kgt");
+                _payload.Remove("signingkeyhash");
             }
             catch
             {
@@ -312,6 +315,7 @@ namespace JaldaNix
                 _payload.Remove("nbf");
                 _payload.Remove("exp");
                 _payload.Remove("kgt");
+                _payload.Remove("signingkeyhash");
             }
             catch
             {
@@ -394,6 +398,7 @@ namespace JaldaNix
                 _payload.Remove("nbf");
                 _payload.Remove("exp");
                 _payload.Remove("kgt");
+                _payload.Remove("signingkeyhash");
             }
             catch
             {

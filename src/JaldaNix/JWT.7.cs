@@ -267,6 +267,7 @@ namespace JaldaNix
                     _payload.Remove("nbf");
                     _payload.Remove("exp");
                     _payload.Remove("kgt");
+                    _payload.Remove("signingkeyhash");
                    
                 }
                 catch
@@ -360,6 +361,9 @@ namespace JaldaNix
                     _payload.Remove("nbf");
                     _payload.Remove("exp");
                     _payload.Remove("kgt");
+                    _payload.Remove("signingkeyhash");
+                    _payload.Remove("headerhash");
+                    _payload.Remove("alg");
 
                 }
                 catch

@@ -57,17 +57,20 @@ namespace JaldaNix.Tests
         {
             var alpha = Resource("alpha.example");
             var beta = Resource("beta.example");
+            var gamma = Resource("gamma.example");
             alpha.ClearAllPayloadItems();
-            alpha.AddPayloadItem("BODY", "to beta");
+            alpha.AddPayloadItem("BODY", "price list 4");
             string token = alpha.CreateEncryptedJWTToken("beta.example", 5);
+            string second = alpha.CreateEncryptedJWTToken("gamma.example", 5);
             alpha.ClearAllPayloadItems();
             alpha.AddPayloadItem("BODY", "to beta, direct");
             string direct = alpha.CreateEncryptedJWTTokenDirect("beta.example", 5);
 
-            Assert.Equal("to beta", Body(beta.ValidateTokenDirect(token)));
+            Assert.Equal("price list 4", Body(beta.ValidateTokenDirect(token)));
+            Assert.Equal("price list 4", Body(gamma.ValidateTokenDirect(second)));
             Assert.Equal("to beta, direct", Body(beta.ValidateTokenWithoutPersistance(direct)));
-            Assert.StartsWith("Error: Invalid Signing Key", Resource("gamma.example").ValidateTokenDirect(token));
-            Assert.StartsWith("Error: Invalid Signing Key", Resource("gamma.example").ValidateTokenWithoutPersistance(direct));
+            Assert.StartsWith("Error: Invalid Signing Key", gamma.ValidateTokenDirect(token));
+            Assert.StartsWith("Error: Invalid Signing Key", gamma.ValidateTokenWithoutPersistance(direct));
         }
 
         [Fact]
