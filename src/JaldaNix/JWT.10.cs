@@ -73,7 +73,7 @@ namespace JaldaNix
 
                                 try
                                 {
-                                    var decodedpayload = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(token.Split('.')[1].ToString().Replace("_", "/").Replace("-", "+") + new string('=', (4 - token.Split('.')[1].ToString().Length % 4) % 4)));  // Fetch payload from the UnSecure Compact JWT Token.
+                                    var decodedpayload = Jose.JWT.Decode(token, Encoding.UTF8.GetBytes(signingKey), JwsAlgorithm.HS256);  // Fetch payload from the Compact JWT Token once its signature verifies.
 
                                     var securedpayloaddeocded = JsonConvert.DeserializeObject<Dictionary<string, object>>(decodedpayload);
 
@@ -195,17 +195,7 @@ namespace JaldaNix
                     }
                     catch
                     {
-                        Token = Jose.JWT.Encode(payload, null, JwsAlgorithm.none, new Dictionary<string, object> {
-                            { "kid", HEClient.EncryptMessageUsingSharedKey(Audience, randompassword, resourcesharedkey) },
-                            { "issuer", Issuer },
-                            { "typ", "JOSE" },
-                            { "channelSecurityContext", "ZaldaDorClientAppEncryption" },
-                            { "iat", issuedat },
-                            { "exp", (issuedat + ExpiryInMinutes) },        // Expiry Time in Minutes...                          
-                            { "nbf", (long)(DateTime.UtcNow.Subtract(new System.DateTime(1970, 1, 1))).TotalSeconds },
-                            { "kgt", kgt },
-                            { "unsecured", true }
-                        });
+                        Token = "Error: Unable to Generate JSON Web Token. Try again...";
                     }
 
                     return Token;

@@ -115,20 +115,7 @@ namespace JaldaNix
                 }
                 catch
                 {
-                    Dictionary<string, Object> headers = new Dictionary<string, Object>
-                    {
-                        {"kid", HEClient.EncryptMessageUsingSharedKey(Audience, randompassword,sharedkey)}, //Indicates that we are using Random Password as the HMAC Signing key
-                        {"issuer",Issuer},
-                        {"typ","JOSE"},
-                        {"channelSecurityContext","ZaldaDorEncryption"},
-                        {"iat", issuedat },
-                        {"exp", issuedat + ExpiryInMinutes },
-                        {"kgt", kgt},
-                        {"ClientID",clientid},
-                        {"UserIdentifier",useridentifier},
-                        {"unsecured",true}
-                    };
-                    hd = Jose.JWT.Encode(payload, null, Jose.JwsAlgorithm.none, headers);
+                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
@@ -197,18 +184,7 @@ namespace JaldaNix
                 }
                 catch
                 {
-                    Dictionary<string, Object> headers = new Dictionary<string, Object>
-                    {
-                        {"kid", HEClient.EncryptMessageUsingSharedKey(Audience, randompassword,sharedkey)}, //Indicates that we are using Random Password as the HMAC Signing key
-                        {"issuer",Issuer},
-                        {"typ","JOSE"},
-                        {"channelSecurityContext","ZaldaDorEncryption"},
-                        {"iat", issuedat },
-                        {"exp", issuedat + ExpiryInMinutes },
-                        {"kgt", kgt},
-                        {"unsecured",true}
-                    };
-                    hd = Jose.JWT.Encode(payload, null, Jose.JwsAlgorithm.none, headers);
+                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
@@ -280,18 +256,7 @@ namespace JaldaNix
                 }
                 catch
                 {
-                    Dictionary<string, Object> headers = new Dictionary<string, Object>
-                    {
-                        {"kid", HEClient.EncryptMessageUsingSharedKey(Audience, randompassword,sharedkey)}, //Indicates that we are using Random Password as the HMAC Signing key
-                        {"issuer",Issuer},
-                        {"typ","JOSE"},
-                        {"channelSecurityContext","ZaldaDorEncryption"},
-                        {"iat", issuedat },
-                        {"exp", issuedat + ExpiryInMinutes },
-                        {"kgt", kgt},
-                        {"unsecured",true}
-                    };
-                    hd = Jose.JWT.Encode(payload, null, Jose.JwsAlgorithm.none, headers);
+                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
@@ -364,18 +329,7 @@ namespace JaldaNix
                 }
                 catch 
                 {
-                    Dictionary<string, Object> headers = new Dictionary<string, Object>
-                    {
-                        {"kid", HEClient.EncryptMessageUsingSharedKey(Audience, randompassword,sharedkey)}, //Indicates that we are using Random Password as the HMAC Signing key
-                        {"issuer",Issuer},
-                        {"typ","JOSE"},
-                        {"channelSecurityContext","ZaldaDorEncryption"},
-                        {"iat", issuedat },
-                        {"exp", issuedat + ExpiryInMinutes },
-                        {"kgt", kgt},
-                        {"unsecured",true}
-                    };
-                    hd = Jose.JWT.Encode(payload, null, Jose.JwsAlgorithm.none, headers);
+                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
@@ -447,18 +401,7 @@ namespace JaldaNix
                 }
                 catch
                 {
-                    Dictionary<string, Object> headers = new Dictionary<string, Object>
-                    {
-                        {"kid", HEClient.EncryptMessageUsingSharedKey(Audience, randompassword,sharedkey)}, //Indicates that we are using Random Password as the HMAC Signing key
-                        {"issuer",Issuer},
-                        {"typ","JOSE"},
-                        {"channelSecurityContext","ZaldaDorEncryption"},
-                        {"iat", issuedat },
-                        {"exp", issuedat + ExpiryInMinutes },
-                        {"kgt", kgt},
-                        {"unsecured",true}
-                    };
-                    hd = Jose.JWT.Encode(payload, null, Jose.JwsAlgorithm.none, headers);
+                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 

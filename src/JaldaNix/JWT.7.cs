@@ -128,7 +128,7 @@ namespace JaldaNix
                 JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
                 object KeyObject = "";
                 ReadJWTToken.Header.TryGetValue("unsecured", out KeyObject);
-                return KeyObject.ToString();
+                return KeyObject.ToString().ToLower();
             }
             catch
             {
@@ -218,7 +218,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    Dictionary<string, object> jsonpayload2 = JsonConvert.DeserializeObject<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(token.Split('.')[1].ToString().Replace("_", "/").Replace("-", "+") + new string('=', (4 - token.Split('.')[1].ToString().Length % 4) % 4))));
+                                    Dictionary<string, object> jsonpayload2 = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(ReceivedSigningToken), JwsAlgorithm.HS256));
                                     PayloadToken = fetchbody(HEClient.DecryptMessageUsingSharedKey(jsonpayload2.GetValueOrDefault("encrypted").ToString(), ServerFetchedSharedKey));
                                     dynamic jsonpayload3 = JsonConvert.DeserializeObject(PayloadToken);
                                     if (jsonpayload3["signingkeyhash"].ToString().Trim() == Get512EncodedHash(ReceivedSigningToken).ToString().Trim())
@@ -320,23 +320,7 @@ namespace JaldaNix
                     }
                     catch
                     {
-                        Dictionary<string, object> extraHeaders = new Dictionary<string, object>
-                        {
-                            { "kid", HEClient.EncryptMessageUsingSharedKey(Audience, RandomPass, sharedkey) },
-                            { "issuer", Issuer},
-                            { "typ", "JOSE"},
-                            { "channelSecurityContext", "ZaldaDorEncryption"},
-                            { "iat", issuedat },
-                            { "exp", kgt + ExpiryInMinutes},
-                            { "kgt", kgt},
-                            { "LoginToken", logintoken },
-                            { "Resource", resource},
-                            { "AuthSharedkey",authsk},
-                            { "CaptchaId", captchaid},
-                            { "unsecured", true}
-                        };
-
-                        jsonTokenSecure = Jose.JWT.Encode(secPayload, null, JwsAlgorithm.none, extraHeaders);
+                        jsonTokenSecure = "Error: Unable to Generate JSON Web Token. Try again...";
 
                     }
 

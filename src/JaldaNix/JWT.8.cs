@@ -289,11 +289,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    string fukac = token.Split('.')[1].ToString().Replace("_", "/").Replace("-", "+");
-                                    string fuka = new string('=', (4 - token.Split('.')[1].ToString().Length % 4) % 4);
-                                    string sentfuka = fukac + fuka;
-
-                                    string jsonString = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(sentfuka));
+                                    string jsonString = Jose.JWT.Decode(token, Encoding.UTF8.GetBytes(sharedkey), JwsAlgorithm.HS256);
 
                                     Dictionary<string, object> payload = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
 

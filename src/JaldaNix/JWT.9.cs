@@ -168,7 +168,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    String tokenbody = Encoding.UTF8.GetString(Convert.FromBase64String(token.Split('.')[1].ToString().Replace("_", "/").Replace("-", "+") + new string('=', (4 - token.Split('.')[1].ToString().Length % 4) % 4)));
+                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(tokenbody);
                                     string cipher64text = dict.GetValueOrDefault("encrypted").ToString();
                                     plaintext = fetchbody(HEClient.DecryptMessageForUAK(cipher64text, resownersharedkey));
@@ -279,7 +279,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    String tokenbody = Encoding.UTF8.GetString(Convert.FromBase64String(token.Split('.')[1].ToString().Replace("_", "/").Replace("-", "+") + new string('=', (4 - token.Split('.')[1].ToString().Length % 4) % 4)));
+                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(tokenbody);
                                     if (v2ver)
                                     {
@@ -374,7 +374,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    String tokenbody = Encoding.UTF8.GetString(Convert.FromBase64String(token.Split('.')[1].ToString().Replace("_", "/").Replace("-", "+") + new string('=', (4 - token.Split('.')[1].ToString().Length % 4) % 4)));
+                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(tokenbody);
                                     string cipher64text = dict.GetValueOrDefault("encrypted").ToString();
                                     plaintext = fetchbody(InternalHEClient.DecryptMessageUsingSharedKey(cipher64text, sharedkey));

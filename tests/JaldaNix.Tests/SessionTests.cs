@@ -32,7 +32,7 @@ namespace JaldaNix.Tests
             Assert.Equal("support@standin.example", client.FetchAPPCONTACT());
             Assert.Equal("app-1", client.FetchAppName());
             Assert.StartsWith("res-", client.FetchResourceIdentity());
-            Assert.Equal("False", client.IsJWTSecure());
+            Assert.Equal("false", client.IsJWTSecure());
             Assert.Equal("", new JWT("app-1", StandIn.Service.Url).FetchLoggedInUser());
         }
 

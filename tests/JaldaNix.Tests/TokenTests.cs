@@ -32,6 +32,8 @@ namespace JaldaNix.Tests
             return string.Join(".", parts);
         }
 
+        static string WithBrokenSignature(string token) => token.Substring(0, token.Length - 4) + "AAAA";
+
         [Fact]
         public void EachCredentialFormNamesTheIssuerOfItsTokens()
         {
@@ -71,6 +73,8 @@ namespace JaldaNix.Tests
             Assert.Equal("to beta, direct", Body(beta.ValidateTokenWithoutPersistance(direct)));
             Assert.StartsWith("Error: Invalid Signing Key", gamma.ValidateTokenDirect(token));
             Assert.StartsWith("Error: Invalid Signing Key", gamma.ValidateTokenWithoutPersistance(direct));
+            Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateTokenDirect(WithBrokenSignature(token)));
+            Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateTokenWithoutPersistance(WithBrokenSignature(direct)));
         }
 
         [Fact]
@@ -112,6 +116,7 @@ namespace JaldaNix.Tests
 
             Assert.Equal("Error: Invalid Signing Key Detected. JWT Verification Failed", beta.ValidateTokenUsingSharedKey(token, "another key"));
             Assert.Equal("Error: Missing Shared Key.", beta.ValidateTokenUsingSharedKey(token, ""));
+            Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateTokenUsingSharedKey(WithBrokenSignature(token), sharedkey));
             Assert.Equal("Error: JWT Expired.", beta.ValidateTokenUsingSharedKey(expired, sharedkey));
             Assert.Equal("Error: Unable to Generate JSON Web Token. Try again...", alpha.CreateEncryptedJWTTokenUsingSharedKey("beta.example", 2, kgt, ""));
         }
@@ -131,6 +136,7 @@ namespace JaldaNix.Tests
             Assert.Equal("bob@example.com", (string)payload["audemail"]);
             Assert.StartsWith("Error: Invalid Signing Key", beta.ValidateTokenUsingUAK(token, sharedkey, "another key"));
             Assert.Equal("-1", beta.ValidateTokenUsingUAK(token, "", sharedkey));
+            Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateTokenUsingUAK(WithBrokenSignature(token), sharedkey, sharedkey));
         }
 
         [Fact]
@@ -148,6 +154,7 @@ namespace JaldaNix.Tests
             Assert.Equal(kgt, beta.GetKGTFromJWT(token));
             Assert.Equal("alpha.example", beta.GetResourceNameFromJWT(token));
             Assert.StartsWith("Error: Invalid Signing Key", beta.ValidateUAKUsingSharedKey(WithHeader(token, "AuthSharedkey", "another key")));
+            Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateUAKUsingSharedKey(WithBrokenSignature(token)));
             Assert.Equal("Error: Client Code has expired. Use a different client code", alpha.CreateEncryptedUAKUsingSharedKey("beta.example", 60, kgt - 120, sharedkey, "login-a", "res-a", sharedkey, "captcha-1"));
         }
 
