@@ -114,9 +114,9 @@ namespace JaldaNix
                     }
                     catch
                     {
-                        // An empty or server-supplied error reply is passed through unchanged so
-                        // the caller sees the original cause.
-                        if (ret == "" || ret.StartsWith("Error!!", StringComparison.Ordinal))
+                        // A server-supplied error reply is passed through unchanged so the caller
+                        // sees the original cause.
+                        if (ret.StartsWith("Error!!", StringComparison.Ordinal))
                             return ret;
                         return "Error!! The response from the Token Server could not be validated, Contact Support";
                     }

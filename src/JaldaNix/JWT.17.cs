@@ -47,9 +47,8 @@ public partial class JWT
 															
 							  	string fetchaskrequest="";
 								try {
-						    	   	// If this throws, the request stays empty and is still sent.
 						    	   	fetchaskrequest = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenservereurl, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(loginjwt));	 
-						    	} catch {}
+						    	} catch { return "Error!! Problem during Encryption, Contact Support"; }
 						      
 						      string encryptedAccessTokenEntryPayloadIsEmpty = "";
 						      // At most two attempts. An empty reply counts as a failure, so the

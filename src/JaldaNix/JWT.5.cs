@@ -695,7 +695,7 @@ namespace JaldaNix
                 while (selectedcaptcha == "" && captchas.Count > 0)
                 {
                     int index = 0;
-                    int idToSearch = new Random().Next(captchas.Count - 1);
+                    int idToSearch = new Random().Next(captchas.Count);
 
                     foreach (var entry in captchas)
                     {

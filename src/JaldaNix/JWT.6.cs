@@ -318,7 +318,7 @@ namespace JaldaNix
             try
             {
                 Uri uri = new Uri(url);
-                string urlnew =  uri.ToString().Replace(uri.AbsolutePath, "/api/resourceinfo");
+                string urlnew =  new UriBuilder(uri) { Path = "/api/resourceinfo" }.Uri.ToString();
                 return await PerformHttpGetRequest("", urlnew, "", "");
             }
             catch(Exception ex)
@@ -339,7 +339,7 @@ namespace JaldaNix
             try
             {
                 Uri uri = new Uri(url);
-                string urlnew = uri.ToString().Replace(uri.AbsolutePath, "/api/clientcode");
+                string urlnew = new UriBuilder(uri) { Path = "/api/clientcode" }.Uri.ToString();
                 string resvalue = await PerformHttpGetRequest("", urlnew, "", "");
                 dynamic json = JsonConvert.DeserializeObject<dynamic>(resvalue);
                 // The reply field name contains a space ("Client Code"). A reply that is not JSON,
@@ -358,7 +358,7 @@ namespace JaldaNix
             {
                 Uri uri = new Uri(url);
                 // This builds the URL the same way as Whois, but asks for the token server info.
-                string urlnew = uri.ToString().Replace(uri.AbsolutePath, "/api/tokenserverinfo");
+                string urlnew = new UriBuilder(uri) { Path = "/api/tokenserverinfo" }.Uri.ToString();
                 return await PerformHttpGetRequest("", urlnew, "", "");
             }
             catch (Exception ex)
@@ -374,7 +374,7 @@ namespace JaldaNix
                 Uri uri = new Uri(url);
                 // This builds the URL the same way as Whois, but asks for the list of published
                 // apps.
-                string urlnew = uri.ToString().Replace(uri.AbsolutePath, "/api/getpublishedapps");
+                string urlnew = new UriBuilder(uri) { Path = "/api/getpublishedapps" }.Uri.ToString();
                 return await PerformHttpGetRequest("", urlnew, "", "");
             }
             catch (Exception ex)

@@ -45,7 +45,7 @@ namespace JaldaNix
             }
             try
             {
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 if (httpResponse.StatusCode.ToString() == "OK")
                 {
                     var result = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd().ToString();

@@ -55,6 +55,9 @@ namespace JaldaNix.Tests
             Assert.True(a.LockSession());
             Assert.Equal("Error: User Offline. Re-Login to switch online", a.EncryptTextMessageToDestination("hello", bob));
             Assert.Equal("Error!! There is a problem with your ZaldaDor Session, Create a new ZaldaDor Session or Contact Support", new JWT("app-1", StandIn.Service.Url).EncryptTextMessageToDestination("hello", bob));
+            var unreachable = new JWT("app-1", "http://127.0.0.1:9");
+            await unreachable.FetchJWTToken(StandIn.CodeOf(alice) + ":qr", alice, "password");
+            Assert.Equal("Error!! The response from the Token Server could not be validated, Contact Support", await unreachable.RetrieveASKFromTokenAuthzServer2(bob));
         }
 
         [Fact]

@@ -87,6 +87,8 @@ namespace JaldaNix.Tests
             Assert.Equal(StandIn.Service.TokenServerName, await client.Whois(StandIn.Service.Url + "/home"));
             Assert.Equal(StandIn.Service.Url, await client.Whocontrols(StandIn.Service.Url + "/home"));
             Assert.Equal(StandIn.Service.ClientCode, await client.FetchExternalClientcode(StandIn.Service.Url + "/home"));
+            Assert.Equal(StandIn.Service.TokenServerName, await client.Whois(StandIn.Service.Url));
+            Assert.Equal(StandIn.Service.ClientCode, await client.FetchExternalClientcode(StandIn.Service.Url + "/"));
             Assert.Equal("", await client.FetchExternalClientcode("not a url"));
         }
     }
