@@ -91,10 +91,11 @@ namespace JaldaNix
 
                 output = _session.EncryptBinaryDataToDestination(input, _destination);
 
-                Array.ConstrainedCopy(output, 0, outputBuffer, outputOffset, output.Length - 2);
+                Array.ConstrainedCopy(output, 0, outputBuffer, outputOffset, outputBlocks);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new CryptographicException("Unable to encrypt the block.", ex);
             }
             return output.Length;
         }
@@ -120,8 +121,14 @@ namespace JaldaNix
 
                 output = _session.EncryptBinaryDataToDestination(input, _destination);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new CryptographicException("Unable to encrypt the final block.", ex);
+            }
+            // An empty result means the destination's key could not be had.
+            if (output.Length == 0)
+            {
+                throw new CryptographicException("Unable to encrypt the final block.");
             }
             return output;
         }
@@ -570,6 +577,7 @@ namespace JaldaNix
             MediaTypeHeaderValue mediaTypeHeader = new MediaTypeHeaderValue(mediaType == null ? defaultMediaType : mediaType);
 
             mediaTypeHeader.CharSet = encoding == null ? null : encoding.WebName;
+            Headers.ContentType = mediaTypeHeader;
         }
 
 
@@ -581,6 +589,7 @@ namespace JaldaNix
             MediaTypeHeaderValue mediaTypeHeader = new MediaTypeHeaderValue(mediaType == null ? defaultMediaType : mediaType);
 
             mediaTypeHeader.CharSet = encoding == null ? null : encoding.WebName;
+            Headers.ContentType = mediaTypeHeader;
         }
 
         /// <summary>

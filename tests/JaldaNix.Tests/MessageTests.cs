@@ -86,6 +86,12 @@ namespace JaldaNix.Tests
             Assert.Equal(data, b.DecryptRAWData(a.EncryptRAWData(data, bob, ask), ask).Take(data.Length));
             Assert.Equal(data, b.DecryptRAWDataV2(a.EncryptRAWDataV2(data, bob, ask), ask).Take(data.Length));
             Assert.NotEqual(data, b.DecryptRAWDataV2(a.EncryptRAWData(data, bob, ask), ask).Take(data.Length));
+
+            byte[] block = RandomNumberGenerator.GetBytes(118);
+            Assert.Equal(b.DecryptBinaryDataFromDestination(a.EncryptBinaryDataToDestination(block, bob), alice), b.DecryptBinaryDataFromDestination(Transform(new CreateEncryptorStrong(ref a, bob), block), alice));
+            Assert.Throws<CryptographicException>(() => Transform(new CreateEncryptorStrong(ref a, "nobody@example.com"), block));
+            Assert.Throws<CryptographicException>(() => Transform(new CreateEncryptorStrong(ref a, "nobody@example.com"), data));
+            Assert.Throws<CryptographicException>(() => Transform(new CreateEncryptorStrong(ref a), data));
         }
 
         [Theory]
@@ -131,7 +137,7 @@ namespace JaldaNix.Tests
                     string sender = b.FetchEncryptedUserIDFromMessage(message);
                     var body = new MemoryStream();
                     context.Request.InputStream.CopyTo(body);
-                    byte[] answer = Encoding.UTF8.GetBytes(Body(path).Split(" :")[1] + " got " + Encoding.UTF8.GetString(Transform(new CreateDecryptorStrong(ref b, sender), body.ToArray())));
+                    byte[] answer = Encoding.UTF8.GetBytes(Body(path).Split(" :")[1] + " got " + Encoding.UTF8.GetString(Transform(new CreateDecryptorStrong(ref b, sender), body.ToArray())) + " as " + context.Request.ContentType);
                     context.Response.Headers.Add("Provider", "ZaldaDor-Encrypted");
                     byte[] sealedanswer = Transform(new CreateEncryptorStrong(ref b, sender), answer);
                     context.Response.OutputStream.Write(sealedanswer, 0, sealedanswer.Length);
@@ -141,10 +147,10 @@ namespace JaldaNix.Tests
             var client = new HttpClient(new ClientHandler(ref a, bob));
             a.handlerdestination = bob;
 
-            var reply = await client.PostAsync(url + "/orders?id=7", new ZaldaDorStringContent("ping", ref a, bob));
-            Assert.Equal("/orders?id=7 got ping", await reply.Content.ReadAsStringAsync());
+            var reply = await client.PostAsync(url + "/orders?id=7", new ZaldaDorStringContent("ping", Encoding.UTF8, "text/csv", ref a, bob));
+            Assert.Equal("/orders?id=7 got ping as text/csv; charset=utf-8", await reply.Content.ReadAsStringAsync());
             reply = await client.PostAsync(url + "/bytes", new ZaldaDorByteArrayContent(Encoding.UTF8.GetBytes(new string('x', 200)), ref a));
-            Assert.Equal("/bytes got " + new string('x', 200), await reply.Content.ReadAsStringAsync());
+            Assert.Equal("/bytes got " + new string('x', 200) + " as ", await reply.Content.ReadAsStringAsync());
         }
 
         [Fact]
