@@ -71,6 +71,7 @@ namespace JaldaNix.Tests
             Assert.Equal("price list 4", Body(beta.ValidateTokenDirect(token)));
             Assert.Equal("price list 4", Body(gamma.ValidateTokenDirect(second)));
             Assert.Equal("to beta, direct", Body(beta.ValidateTokenWithoutPersistance(direct)));
+            Assert.Equal("to beta, direct", Body(beta.ValidateTokenWithoutPersistance(alpha.CreateEncryptedJWTTokenDirect("beta.example", 5))));
             Assert.StartsWith("Error: Invalid Signing Key", gamma.ValidateTokenDirect(token));
             Assert.StartsWith("Error: Invalid Signing Key", gamma.ValidateTokenWithoutPersistance(direct));
             Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateTokenDirect(WithBrokenSignature(token)));
@@ -101,6 +102,9 @@ namespace JaldaNix.Tests
             Assert.Equal("TRUE", beta.IsJWTV2(v2).ToUpper());
             Assert.Equal("false", beta.IsJWTV2(token));
             Assert.Equal("", beta.GetClientIdTokenFromJWT(token));
+            Assert.Equal("version 2", Body(beta.ValidateTokenUsingSharedKey(alpha.CreateEncryptedJWTTokenUsingSharedKeyV2("beta.example", 2, kgt, sharedkey), sharedkey)));
+            Assert.Equal("version 2", Body(beta.ValidateTokenUsingSharedKey(alpha.CreateEncryptedJWTTokenUsingSharedKey("beta.example", 2, kgt, sharedkey), sharedkey)));
+            Assert.Equal("version 2", Body(beta.ValidateTokenUsingSharedKey(alpha.CreateEncryptedJWTTokenUsingSharedKeyWithClientId("beta.example", 2, kgt, sharedkey, "client-7", "user-hash"), sharedkey)));
         }
 
         [Fact]
@@ -134,6 +138,7 @@ namespace JaldaNix.Tests
             Assert.Equal("for bob", (string)payload["BODY"]);
             Assert.Equal("alice@example.com", (string)payload["issemail"]);
             Assert.Equal("bob@example.com", (string)payload["audemail"]);
+            Assert.Equal("carol@example.com", (string)JObject.Parse(beta.ValidateTokenUsingUAK(alpha.CreateEncryptedJWTTokenUsingUAK("alice@example.com", "carol@example.com", "beta.example", 5, kgt, "uak-of-alice", sharedkey), sharedkey, sharedkey))["audemail"]);
             Assert.StartsWith("Error: Invalid Signing Key", beta.ValidateTokenUsingUAK(token, sharedkey, "another key"));
             Assert.Equal("-1", beta.ValidateTokenUsingUAK(token, "", sharedkey));
             Assert.StartsWith("Error: JWT Alternate Verification Failed", beta.ValidateTokenUsingUAK(WithBrokenSignature(token), sharedkey, sharedkey));
@@ -149,6 +154,7 @@ namespace JaldaNix.Tests
             var beta = Resource("beta.example");
 
             Assert.Equal("uak-of-alice", (string)JObject.Parse(beta.ValidateUAKUsingSharedKey(token))["uak"]);
+            Assert.Equal("uak-of-alice", (string)JObject.Parse(beta.ValidateUAKUsingSharedKey(alpha.CreateEncryptedUAKUsingSharedKey("beta.example", 60, kgt, sharedkey, "login-a", "res-a", sharedkey, "captcha-1")))["uak"]);
             Assert.Equal("login-a", beta.GetLoginTokenFromJWT(token));
             Assert.Equal("res-a", beta.GetUserResourceFromJWT(token));
             Assert.Equal(kgt, beta.GetKGTFromJWT(token));
@@ -168,6 +174,7 @@ namespace JaldaNix.Tests
             var beta = Resource("beta.example");
 
             Assert.Equal("signed text", Body(beta.ValidateJWTSignature(document, sharedkey)));
+            Assert.Equal("signed text", Body(beta.ValidateJWTSignature(alpha.SignDocument("beta.example", 60, kgt, sharedkey, "login-a", "res-a", sharedkey, "captcha-1"), sharedkey)));
             Assert.Equal("Error: JWT Header Verification Failed. Token has been tampered with.", beta.ValidateJWTSignature(WithHeader(document, "Resource", "res-b"), sharedkey));
             Assert.StartsWith("Error: Algorithm mismatch between header (HS512) and payload (HS256)", beta.ValidateJWTSignature(WithHeader(document, "alg", "HS512"), sharedkey));
             Assert.StartsWith("Error: JWT Signature Verification Failed", beta.ValidateJWTSignature(document.Substring(0, document.Length - 4) + "AAAA", sharedkey));
