@@ -313,7 +313,7 @@ namespace JaldaNix
         CancellationToken cancellationToken)
         {
 
-            string encryptedurl = request.RequestUri.OriginalString.Replace(request.RequestUri.PathAndQuery, "/") + WebUtility.UrlEncode(_session.EncryptTextMessageToDestination(request.RequestUri.PathAndQuery, _destination)).Replace("%", "!");
+            string encryptedurl = request.RequestUri.GetLeftPart(UriPartial.Authority) + "/" + WebUtility.UrlEncode(_session.EncryptTextMessageToDestination(request.RequestUri.PathAndQuery, _destination)).Replace("%", "!");
 
             request.RequestUri = new Uri(encryptedurl);
 

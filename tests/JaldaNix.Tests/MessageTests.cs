@@ -151,6 +151,8 @@ namespace JaldaNix.Tests
             Assert.Equal("/orders?id=7 got ping as text/csv; charset=utf-8", await reply.Content.ReadAsStringAsync());
             reply = await client.PostAsync(url + "/bytes", new ZaldaDorByteArrayContent(Encoding.UTF8.GetBytes(new string('x', 200)), ref a));
             Assert.Equal("/bytes got " + new string('x', 200) + " as ", await reply.Content.ReadAsStringAsync());
+            reply = await client.PostAsync(url + "/127", new ZaldaDorStringContent("ping", ref a, bob));
+            Assert.Equal("/127 got ping as ", await reply.Content.ReadAsStringAsync());
         }
 
         [Fact]
