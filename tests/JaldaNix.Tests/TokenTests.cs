@@ -177,7 +177,7 @@ namespace JaldaNix.Tests
             Assert.Equal("signed text", Body(beta.ValidateJWTSignature(alpha.SignDocument("beta.example", 60, kgt, sharedkey, "login-a", "res-a", sharedkey, "captcha-1"), sharedkey)));
             Assert.Equal("Error: JWT Header Verification Failed. Token has been tampered with.", beta.ValidateJWTSignature(WithHeader(document, "Resource", "res-b"), sharedkey));
             Assert.StartsWith("Error: Algorithm mismatch between header (HS512) and payload (HS256)", beta.ValidateJWTSignature(WithHeader(document, "alg", "HS512"), sharedkey));
-            Assert.StartsWith("Error: JWT Signature Verification Failed", beta.ValidateJWTSignature(document.Substring(0, document.Length - 4) + "AAAA", sharedkey));
+            Assert.StartsWith("Error: JWT Signature Verification Failed", beta.ValidateJWTSignature(WithBrokenSignature(document), sharedkey));
             Assert.StartsWith("Error: Invalid Signing Key", beta.ValidateJWTSignature(document, "another key"));
             Assert.Equal("Error: Missing Shared Key.", beta.ValidateJWTSignature(document, ""));
             Assert.Equal("Error: JWT Expired.", beta.ValidateJWTSignature(WithHeader(document, "exp", kgt - 1), sharedkey));
