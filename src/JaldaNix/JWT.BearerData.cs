@@ -14,7 +14,7 @@ namespace JaldaNix
 
         public string DecryptBearerMessage(byte[] encrypteddata, string encryptedcodeverifier, string mode)
         {
-            var encrypted = string.Empty;
+            var response = string.Empty;
             if (mode == "Q")
             {
                 ALEModeCount = 3;
@@ -25,77 +25,77 @@ namespace JaldaNix
             }
             try
             {
-                var textdata = JsonConvert.DeserializeObject<dynamic>(HEClient.DecryptMessageUsingSharedKey(bearertoken.ToString().Split("|")[4].ToString(), bearersharedkey));
-                string sender = textdata["SENDER"].ToString().ToLower();
-                string reciever = textdata["RECEIVER"].ToString().ToLower();
-                string body = textdata["BODY"].ToString();
-                if ((sender == "auth.tokenservice.example" || Issuer.ToLower().Trim() == reciever))
+                var tokencontent = JsonConvert.DeserializeObject<dynamic>(HEClient.DecryptMessageUsingSharedKey(bearertoken.Split("|")[4], bearersharedkey));
+                string sender = tokencontent["SENDER"].ToString().ToLower();
+                string receiver = tokencontent["RECEIVER"].ToString().ToLower();
+                string body = tokencontent["BODY"].ToString();
+                if ((sender == "auth.tokenservice.example" || Issuer.ToLower().Trim() == receiver))
                 {
-                    string str = body.Split("|")[5].ToString();
-                    long epoctimestamp = 0;
+                    string expiry = body.Split("|")[5];
+                    long expirytime = 0;
                     try
                     {
-                        var result = long.TryParse(str, out epoctimestamp);
+                        long.TryParse(expiry, out expirytime);
                     }
                     catch
                     {
-                        epoctimestamp = 0;
+                        expirytime = 0;
                     }
-                    DateTime utcDate = DateTime.UtcNow;
-                    var timestamp = utcDate.Subtract(new DateTime(1970, 1, 1));
-                    if ((long)timestamp.TotalSeconds < epoctimestamp && epoctimestamp > 0)
+                    DateTime now = DateTime.UtcNow;
+                    var sinceepoch = now.Subtract(new DateTime(1970, 1, 1));
+                    if ((long)sinceepoch.TotalSeconds < expirytime && expirytime > 0)
                     {
-                        var hasheddata = bearertoken.Split("|")[0].ToString().ToLower().Trim();
-                        if (bearertoken.Split("|")[1].ToString() == "1")
+                        var tokenhash = bearertoken.Split("|")[0].ToLower().Trim();
+                        if (bearertoken.Split("|")[1] == "1")
                         {
-                            var ty = AES_Default_Decrypt(body.Split("|")[4].ToString().Trim(), encryptedcodeverifier);
-                            string code_verifier = ty.ToString().Split("|")[1];
-                            var hashofverifier = body.Split("|")[0].ToString();
-                            var measured_metric_string = body.Split("|")[1].ToString();
-                            var hashofauthdata = body.Split("|")[3].ToString();
-                            var add = Get512Hash(hashofverifier.Trim() + hashofauthdata.ToLower().Trim() + GenerateCodeChallenge(code_verifier.ToString()).ToLower().Trim() + bearertoken.ToString().Split("|")[4].ToLower().Trim() + measured_metric_string.Trim());
-                            if (add.ToLower() == hasheddata)
+                            var wrappedkey = AES_Default_Decrypt(body.Split("|")[4].Trim(), encryptedcodeverifier);
+                            string codeverifier = wrappedkey.Split("|")[1];
+                            var validationhash = body.Split("|")[0];
+                            var salt = body.Split("|")[1];
+                            var nonce = body.Split("|")[3];
+                            var computedhash = Get512Hash(validationhash.Trim() + nonce.ToLower().Trim() + GenerateCodeChallenge(codeverifier).ToLower().Trim() + bearertoken.Split("|")[4].ToLower().Trim() + salt.Trim());
+                            if (computedhash.ToLower() == tokenhash)
                             {
-                                encrypted = Convert.ToBase64String(AES_Fast_Decrypt(code_verifier.Trim() + body.Split("|")[4].ToString() + code_verifier.Trim(), encrypteddata));
+                                response = Convert.ToBase64String(AES_Fast_Decrypt(codeverifier.Trim() + body.Split("|")[4] + codeverifier.Trim(), encrypteddata));
                             }
                             else
                             {
-                                encrypted = "Error: Token Validation Failed. (-1)";
+                                response = "Error: Token Validation Failed. (-1)";
                             }
                         }
                         else
                         {
-                            AES_Default_Decrypt(body.Split("|")[4].ToString().Trim(), encryptedcodeverifier);
-                            var hashofverifier = body.Split("|")[0].ToString();
-                            var measured_metric_string = body.Split("|")[1].ToString();
-                            var hashofauthdata = body.Split("|")[3].ToString();
-                            var add = Get512Hash(hashofverifier.Trim() + hashofauthdata.ToLower().Trim() + bearertoken.ToString().Split("|")[4].ToLower().Trim() + measured_metric_string.Trim());
-                            if (add.ToLower() == hasheddata)
+                            AES_Default_Decrypt(body.Split("|")[4].Trim(), encryptedcodeverifier);
+                            var validationhash = body.Split("|")[0];
+                            var salt = body.Split("|")[1];
+                            var nonce = body.Split("|")[3];
+                            var computedhash = Get512Hash(validationhash.Trim() + nonce.ToLower().Trim() + bearertoken.Split("|")[4].ToLower().Trim() + salt.Trim());
+                            if (computedhash.ToLower() == tokenhash)
                             {
-                                encrypted = Convert.ToBase64String(AES_Default_Decrypt(body.Split("|")[4].ToString().Trim(), encrypteddata));
+                                response = Convert.ToBase64String(AES_Default_Decrypt(body.Split("|")[4].Trim(), encrypteddata));
                             }
                             else
                             {
-                                encrypted = "Error: Token Validation Failed. (-2)";
+                                response = "Error: Token Validation Failed. (-2)";
                             }
                         }
                     }
                     else
                     {
-                        encrypted = "Error: Token Expired. (-3)";
+                        response = "Error: Token Expired. (-3)";
                     }
                 }
                 else
                 {
-                    encrypted = "Error: Invalid Token Validation Failed. (-4)";
+                    response = "Error: Invalid Token Validation Failed. (-4)";
                 }
 
             }
             catch (Exception ex)
             {
-                encrypted = "Error: Unknown Error. ( " + ex.Message + " )";
+                response = "Error: Unknown Error. ( " + ex.Message + " )";
             }
-            return encrypted;
+            return response;
         }
 
 

@@ -24,39 +24,39 @@ namespace JaldaNix
                 {
                     ALEModeCount = 5;
                 }
-                dynamic conversationmembers = JsonConvert.DeserializeObject(HEClient.DecryptMessageUsingSharedKey(bearertoken.ToString().Split("|")[4].ToString(),bearersharedkey));
-                dynamic sender = conversationmembers["SENDER"].ToString().ToLower();
-                dynamic receiver = conversationmembers["RECEIVER"].ToString().ToLower();
-                dynamic chatdata = conversationmembers["BODY"].ToString();
+                dynamic tokencontent = JsonConvert.DeserializeObject(HEClient.DecryptMessageUsingSharedKey(bearertoken.Split("|")[4],bearersharedkey));
+                dynamic sender = tokencontent["SENDER"].ToString().ToLower();
+                dynamic receiver = tokencontent["RECEIVER"].ToString().ToLower();
+                dynamic body = tokencontent["BODY"].ToString();
                 if (sender == "auth.tokenservice.example" && receiver == Issuer.ToLower().Trim())
                 {
-                    var Expirydatetimestamp = chatdata.Split("|")[5].ToString();
-                    long Epoch2 = 0;
+                    var expiry = body.Split("|")[5];
+                    long expirytime = 0;
                     try
                     {
-                        long.TryParse(Expirydatetimestamp, out Epoch2);
+                        long.TryParse(expiry, out expirytime);
                     }
                     catch
                     {
-                        Epoch2 = 0;
+                        expirytime = 0;
                     }
-                    var curr = DateTime.UtcNow;
-                    var Epoch = curr.Subtract(
+                    var now = DateTime.UtcNow;
+                    var sinceepoch = now.Subtract(
                    new DateTime(1970, 1, 1));
-                    if ((long)Epoch.TotalSeconds < Epoch2 && Epoch2>0)
+                    if ((long)sinceepoch.TotalSeconds < expirytime && expirytime>0)
                     {
-                        var issuer = bearertoken.Split("|")[0].ToString().ToLower().Trim();
-                        if (bearertoken.Split("|")[1].ToString() == "1")
+                        var tokenhash = bearertoken.Split("|")[0].ToLower().Trim();
+                        if (bearertoken.Split("|")[1] == "1")
                         {
-                            var wrappekey = AES_Default_Decrypt(chatdata.Split("|")[4].ToString().Trim(), encryptedcodeverifier);
-                            string codeverifier = wrappekey.ToString().Split("|")[1];
-                            string validationhash = chatdata.Split("|")[0].ToString();
-                            string salt = chatdata.Split("|")[1].ToString();
-                            var nonce = chatdata.Split("|")[3].ToString();
-                            var ExpiryTime = Get512Hash(validationhash.Trim() + nonce.ToString().ToLower().Trim() + GenerateCodeChallenge(codeverifier.ToString()).ToLower().Trim() + bearertoken.ToString().Split("|")[4].ToLower().Trim() + salt.Trim());
-                            if (ExpiryTime.ToLower() == issuer.ToLower())
+                            var wrappedkey = AES_Default_Decrypt(body.Split("|")[4].Trim(), encryptedcodeverifier);
+                            string codeverifier = wrappedkey.Split("|")[1];
+                            string validationhash = body.Split("|")[0];
+                            string salt = body.Split("|")[1];
+                            var nonce = body.Split("|")[3];
+                            var computedhash = Get512Hash(validationhash.Trim() + nonce.ToLower().Trim() + GenerateCodeChallenge(codeverifier).ToLower().Trim() + bearertoken.Split("|")[4].ToLower().Trim() + salt.Trim());
+                            if (computedhash.ToLower() == tokenhash.ToLower())
                             {
-                                response = AES_Fast_Decrypt(codeverifier.Trim() + chatdata.Split("|")[4].ToString() + codeverifier.Trim(), encrypteddata);
+                                response = AES_Fast_Decrypt(codeverifier.Trim() + body.Split("|")[4] + codeverifier.Trim(), encrypteddata);
                             }
                             else
                             {
@@ -65,15 +65,15 @@ namespace JaldaNix
                         }
                         else
                         {
-                            var wrappekey = AES_Default_Decrypt(chatdata.Split("|")[4].ToString().Trim(), encryptedcodeverifier);
-                            string keyheader = wrappekey.ToString().Split("|")[0];
-                            string validationhash = chatdata.Split("|")[0].ToString();
-                            string salt = chatdata.Split("|")[1].ToString();
-                            var nonce = chatdata.Split("|")[3].ToString();
-                            var ExpiryTime = Get512Hash(validationhash.Trim() + nonce.ToString().ToLower().Trim() + bearertoken.ToString().Split("|")[4].ToLower().Trim() + salt.Trim());
-                            if (ExpiryTime.ToLower() == issuer.ToLower())
+                            var wrappedkey = AES_Default_Decrypt(body.Split("|")[4].Trim(), encryptedcodeverifier);
+                            string keyheader = wrappedkey.Split("|")[0];
+                            string validationhash = body.Split("|")[0];
+                            string salt = body.Split("|")[1];
+                            var nonce = body.Split("|")[3];
+                            var computedhash = Get512Hash(validationhash.Trim() + nonce.ToLower().Trim() + bearertoken.Split("|")[4].ToLower().Trim() + salt.Trim());
+                            if (computedhash.ToLower() == tokenhash.ToLower())
                             {
-                                response = AES_Default_Decrypt(chatdata.Split("|")[4].ToString().Trim() + Reverse(chatdata.Split("|")[4].ToString().Trim()), encrypteddata);
+                                response = AES_Default_Decrypt(body.Split("|")[4].Trim() + Reverse(body.Split("|")[4].Trim()), encrypteddata);
                             }
                             else
                             {
@@ -95,8 +95,7 @@ namespace JaldaNix
             {
                 response = "Error: Unknown Error. ( " + ex.Message + " )";
             }
-            var result = response;
-            return result;
+            return response;
         }
     }
 }

@@ -11,33 +11,33 @@ namespace JaldaNix
 
             try
             {
-                dynamic d = JsonConvert.DeserializeObject(HEClient.DecryptMessageUsingSharedKey(bearertoken.ToString().Split("|")[4].ToString(), bearertoken.Split("|")[3].ToString()));
-                var Author = d.SENDER.ToString().ToLower();
+                dynamic tokencontent = JsonConvert.DeserializeObject(HEClient.DecryptMessageUsingSharedKey(bearertoken.Split("|")[4], bearertoken.Split("|")[3]));
+                var sender = tokencontent.SENDER.ToString().ToLower();
 
-                var Verifier = d.RECEIVER.ToString().ToLower();
+                var receiver = tokencontent.RECEIVER.ToString().ToLower();
 
-                var SignedData = d.BODY.ToString();
+                var body = tokencontent.BODY.ToString();
 
-                if (Author == "auth.tokenservice.example" && Verifier == Issuer.ToLower().Trim())
+                if (sender == "auth.tokenservice.example" && receiver == Issuer.ToLower().Trim())
                 {
 
-                    var X = SignedData.Split("|")[5].ToString();
+                    var expiry = body.Split("|")[5];
 
-                    long exp = 0;
+                    long expirytime = 0;
                     try
                     {
-                        if (long.TryParse(X, out exp) == false)
+                        if (long.TryParse(expiry, out expirytime) == false)
                         {
-                            exp = 0;
+                            expirytime = 0;
                         }
                     }
                     catch
                     {
-                        exp = 0; 
+                        expirytime = 0; 
                     }
-                    if ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds < exp && exp > 0)
+                    if ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds < expirytime && expirytime > 0)
 
-                        return ((string)SignedData.Split("|")[3].ToString());
+                        return body.Split("|")[3];
 
                     return "";
                 }
