@@ -35,19 +35,19 @@ namespace JaldaNix
             try
             {
                 string jsonreply = HEClient.DecryptMessageUsingSharedKey(verificationcode, key);
-                var obj2 = JsonConvert.DeserializeObject<dynamic>(jsonreply);
+                var replydata = JsonConvert.DeserializeObject<dynamic>(jsonreply);
 
                 // BODY must hold at least three '|' separated fields: captcha, timestamp and
                 // signature. With fewer, the index throws and the catch returns false.
-                var encryptedinnercaptcha = obj2["BODY"].ToString().Split('|')[0];
+                var encryptedinnercaptcha = replydata["BODY"].ToString().Split('|')[0];
 
-                var requestertimestamp = obj2["BODY"].ToString().Split('|')[1]; 
-                var jsonsignature = obj2["BODY"].ToString().Split('|')[2];
+                var requestertimestamp = replydata["BODY"].ToString().Split('|')[1]; 
+                var jsonsignature = replydata["BODY"].ToString().Split('|')[2];
 
                 // Issuer and email are trimmed and lower-cased before hashing, but the captcha
                 // parts and timestamp are only trimmed, so their case must match what was signed.
-                if (Get512Hash(Issuer.ToString().Trim().ToLower() + emailid.ToString().Trim().ToLower() +
-                    encryptedinnercaptcha.ToString().Trim() + captchavalue.ToString().Trim() + requestertimestamp.ToString().Trim()) == jsonsignature)
+                if (Get512Hash(Issuer.Trim().ToLower() + emailid.Trim().ToLower() +
+                    encryptedinnercaptcha.Trim() + captchavalue.Trim() + requestertimestamp.Trim()) == jsonsignature)
                 {
                     return true;
                 }
@@ -94,15 +94,15 @@ namespace JaldaNix
                 var requestertimestamp = decryptedpayload.Split("|")[1];
                 var jsonsignature = decryptedpayload.Split("|")[2];
 
-                if (Get512Hash(displayname.ToString().Trim().ToLower() + email.ToString().Trim().ToLower() + encryptedinnercaptcha.ToString().Trim() +
-                    captchavalue.ToString().Trim() + requestertimestamp.ToString().Trim()) == jsonsignature)
+                if (Get512Hash(displayname.Trim().ToLower() + email.Trim().ToLower() + encryptedinnercaptcha.Trim() +
+                    captchavalue.Trim() + requestertimestamp.Trim()) == jsonsignature)
                 {
                     this.dynamicuserid = FetchDynamicUSERIDFromAuthzServer();
                     // Only a reply longer than 100 characters that neither contains "Error" nor
                     // starts with "eyJhb" counts as success.
-                    if (this.dynamicuserid.ToString().Length > 100)
+                    if (this.dynamicuserid.Length > 100)
                     {
-                        if (this.dynamicuserid.ToString().Contains("Error") || this.dynamicuserid.StartsWith("eyJhb"))
+                        if (this.dynamicuserid.Contains("Error") || this.dynamicuserid.StartsWith("eyJhb"))
                         {
                             GetACaptcha(); // if an error occurred regenerate captcha for the next time
                             return "Error: Login Failed. Try again [" + this.dynamicuserid + "]";

@@ -39,7 +39,7 @@ namespace JaldaNix
         bool sessiondirect;
         bool qsessiondirect;
         int ALEModeCount;
-        static HttpClient xhttpClient;
+        static HttpClient httpClient;
         static String protectionhash;
         static String sourceiplist;
         public bool enableazlogging;
@@ -164,7 +164,7 @@ namespace JaldaNix
                 {
                     // A "|K|" token carries its own key in field 3; a token with fewer fields
                     // throws and returns false.
-                    bearersharedkey = bearertoken.Split("|")[3].ToString();
+                    bearersharedkey = bearertoken.Split("|")[3];
                     return true;
                 }
                 else if (bearertoken.Contains("|T|"))
@@ -192,7 +192,7 @@ namespace JaldaNix
             {
                 if (bearertoken.Contains("|K|"))
                 {
-                    bearersharedkey = bearertoken.Split("|")[3].ToString();
+                    bearersharedkey = bearertoken.Split("|")[3];
                     return true;
                 }
                 else
@@ -211,7 +211,7 @@ namespace JaldaNix
             {
                 // Field 3 is read whatever the marker, so for a "|K|" token this returns the same
                 // field that SetBearerSharedKey uses as the key.
-                return bearertoken.ToString().Split("|")[3].ToString();
+                return bearertoken.Split("|")[3];
             }
             catch
             {
@@ -224,7 +224,7 @@ namespace JaldaNix
             {
                 // The token is split on "|" and field 4 holds the encrypted payload; any missing
                 // field, bad key or malformed JSON lands in the catch and yields "".
-                var tokencontent = JsonConvert.DeserializeObject<dynamic>(HEClient.DecryptMessageUsingSharedKey(bearertoken.ToString().Split("|")[4].ToString(), sharedkey.ToString()));
+                var tokencontent = JsonConvert.DeserializeObject<dynamic>(HEClient.DecryptMessageUsingSharedKey(bearertoken.Split("|")[4], sharedkey.ToString()));
                 var sender = tokencontent["SENDER"].ToString().ToLower();
                 var receiver = tokencontent["RECEIVER"].ToString().ToLower();
                 var body = tokencontent["BODY"].ToString();
@@ -235,7 +235,7 @@ namespace JaldaNix
                 {
                     // Field 5 of the decrypted body is the expiry in Unix seconds; field 3 is the
                     // user returned on success.
-                    var expiry = body.Split("|")[5].ToString();
+                    var expiry = body.Split("|")[5];
                     long expirytime = 0;
                     try
                     {
@@ -250,7 +250,7 @@ namespace JaldaNix
                     // Example: now 1000, expiry 1500 returns the user; expiry 1000 does not.
                     if ((long)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds < expirytime && expirytime > 0)
                     {
-                        return (string)body.Split("|")[3].ToString();
+                        return body.Split("|")[3];
                     }
                     else
                     {

@@ -22,7 +22,7 @@ namespace JaldaNix
         {
             try
             {
-                var data = Encoding.UTF8.GetBytes(code.ToString());
+                var data = Encoding.UTF8.GetBytes(code);
                 using (SHA512Managed sha = new SHA512Managed())
                 {
                     var hashedInputBytes = sha.ComputeHash(data);
@@ -43,7 +43,7 @@ namespace JaldaNix
         {
             try
             {
-                var data = Encoding.UTF8.GetBytes(code.ToString());
+                var data = Encoding.UTF8.GetBytes(code);
                 using (SHA512Managed sha = new SHA512Managed())
                 {
                     var hashedInputBytes = sha.ComputeHash(data);

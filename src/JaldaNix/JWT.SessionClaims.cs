@@ -40,9 +40,8 @@ namespace JaldaNix
         {
             try
             {
-                var JWTReadToken = token;
                 var JWTHandler = new JwtSecurityTokenHandler();
-                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
+                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(token) as JwtSecurityToken;
                 object KeyObject = "";
                 ReadJWTToken.Header.TryGetValue("ClientID", out KeyObject);
                 return KeyObject.ToString();
@@ -56,9 +55,8 @@ namespace JaldaNix
         {
             try
             {
-                var JWTReadToken = token;
                 var JWTHandler = new JwtSecurityTokenHandler();
-                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
+                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(token) as JwtSecurityToken;
                 object KeyObject = "";
                 ReadJWTToken.Header.TryGetValue("UserIdentifier", out KeyObject);
                 return KeyObject.ToString();
@@ -123,9 +121,8 @@ namespace JaldaNix
         {
             try
             {
-                var JWTReadToken = sessiontoken;
                 var JWTHandler = new JwtSecurityTokenHandler();
-                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
+                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(sessiontoken) as JwtSecurityToken;
                 object KeyObject = "";
                 ReadJWTToken.Header.TryGetValue("unsecured", out KeyObject);
                 return KeyObject.ToString().ToLower();
@@ -139,9 +136,8 @@ namespace JaldaNix
         {
             try
             {
-                var JWTReadToken = token;
                 var JWTHandler = new JwtSecurityTokenHandler();
-                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
+                JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(token) as JwtSecurityToken;
                 object KeyObject = "";
                 ReadJWTToken.Header.TryGetValue("isv2", out KeyObject);
                 return KeyObject.ToString();
@@ -175,53 +171,52 @@ namespace JaldaNix
                 {
                     if (IsJWTExpired(token) != true)
                     {                      
-                            var JWTReadToken = token;
                             var JWTHandler = new JwtSecurityTokenHandler();
-                            JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(JWTReadToken) as JwtSecurityToken;
+                            JwtSecurityToken ReadJWTToken = JWTHandler.ReadToken(token) as JwtSecurityToken;
                             string ServerFetchedSharedKey = FetchSharedKey(GetResourceNameFromJWT(token), GetKGTFromJWT(token));
 
                             if (ServerFetchedSharedKey != "")
                             {
-                                string ReceivedSigningToken = fetchbody(HEClient.DecryptMessageUsingSharedKey(ReadJWTToken.Header.Kid, ServerFetchedSharedKey));
+                                string signingkey = fetchbody(HEClient.DecryptMessageUsingSharedKey(ReadJWTToken.Header.Kid, ServerFetchedSharedKey));
  
-                                if (ReceivedSigningToken.Trim() == "")
+                                if (signingkey.Trim() == "")
                             {
                                 return "Error: Invalid Signing Key Detected. JWT Verification Failed";
                             }
-                            bool modeState = false;
+                            bool alternateverification = false;
                             if (IsJWTSecure() == "false")
                             {
-                                modeState = false;
+                                alternateverification = false;
                             }
                             else
                             {
-                                modeState = true;
+                                alternateverification = true;
                             }
 
 
                             // We Attempt V1 Look Up First
                             string PayloadToken = "";
-                            if (modeState == false)
+                            if (alternateverification == false)
                             {
                                 try
                                 {
-                                    dynamic jsonpayload = JsonConvert.DeserializeObject(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(ReceivedSigningToken), JwsAlgorithm.HS256));
+                                    dynamic jsonpayload = JsonConvert.DeserializeObject(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256));
                                     PayloadToken = fetchbody(HEClient.DecryptMessageUsingSharedKey(jsonpayload["encrypted"].ToString(), ServerFetchedSharedKey));
                                 }
                                 catch
                                 {
-                                    modeState = true;
+                                    alternateverification = true;
                                 }
 
                             }
-                            if (modeState == true)
+                            if (alternateverification == true)
                             {
                                 try
                                 {
-                                    Dictionary<string, object> jsonpayload2 = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(ReceivedSigningToken), JwsAlgorithm.HS256));
+                                    Dictionary<string, object> jsonpayload2 = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256));
                                     PayloadToken = fetchbody(HEClient.DecryptMessageUsingSharedKey(jsonpayload2.GetValueOrDefault("encrypted").ToString(), ServerFetchedSharedKey));
                                     dynamic jsonpayload3 = JsonConvert.DeserializeObject(PayloadToken);
-                                    if (jsonpayload3["signingkeyhash"].ToString().Trim() == Get512EncodedHash(ReceivedSigningToken).ToString().Trim())
+                                    if (jsonpayload3["signingkeyhash"].ToString().Trim() == Get512EncodedHash(signingkey).Trim())
                                     {
                                         return PayloadToken;
                                     }

@@ -30,15 +30,13 @@ namespace JaldaNix
         {
             try
             {
-                string useremail = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
-                var appresource = GetUserResourceFromJWT(sessiontoken);
-
-                dynamic useremaildata = null;
+                string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+                dynamic sessiondata = null;
 
                 try
                 {
-                    useremaildata = JsonConvert.DeserializeObject(useremail);
-                    string forsure = useremaildata["useremail"];
+                    sessiondata = JsonConvert.DeserializeObject(sessionpayload);
+                    string useremail = sessiondata["useremail"];
                     secretcode = captchavalue;
                 }
                 catch
@@ -48,9 +46,9 @@ namespace JaldaNix
 
                 dynamicuserid = await FetchDynamicUSERIDFromAuthzServer2();
 
-                if (dynamicuserid.ToString().Length > 100)
+                if (dynamicuserid.Length > 100)
                 {
-                    if (dynamicuserid.ToString().Contains("Error") || dynamicuserid.StartsWith("eyJhb"))
+                    if (dynamicuserid.Contains("Error") || dynamicuserid.StartsWith("eyJhb"))
                     {
                         return "Error: Login Failed. Try again [" + dynamicuserid + "]";
                     }
@@ -78,15 +76,13 @@ namespace JaldaNix
         {
             try
             {
-                string useremail = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
-                var appresource = GetUserResourceFromJWT(sessiontoken);
-
-                dynamic useremaildata = null;
+                string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+                dynamic sessiondata = null;
 
                 try
                 {
-                    useremaildata = JsonConvert.DeserializeObject(useremail);
-                    string forsure = useremaildata["useremail"];
+                    sessiondata = JsonConvert.DeserializeObject(sessionpayload);
+                    string useremail = sessiondata["useremail"];
                     secretcode = captchavalue;
                 }
                 catch
@@ -96,9 +92,9 @@ namespace JaldaNix
 
                 dynamicuserid = await FetchDynamicUSERIDFromAuthzServer2();
 
-                if (dynamicuserid.ToString().Length > 100)
+                if (dynamicuserid.Length > 100)
                 {
-                    if (dynamicuserid.ToString().Contains("Error") || dynamicuserid.StartsWith("eyJhb"))
+                    if (dynamicuserid.Contains("Error") || dynamicuserid.StartsWith("eyJhb"))
                     {
                         return "Error: Login Failed. Try again [" + dynamicuserid + "]";
                     }
@@ -140,15 +136,13 @@ namespace JaldaNix
 
             try
             {
-                string useremail = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
-                var appresource = GetUserResourceFromJWT(sessiontoken);
-
-                dynamic useremaildata = null;
+                string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+                dynamic sessiondata = null;
 
                 try
                 {
-                    useremaildata = JsonConvert.DeserializeObject(useremail);
-                    string forsure = useremaildata["useremail"];
+                    sessiondata = JsonConvert.DeserializeObject(sessionpayload);
+                    string useremail = sessiondata["useremail"];
                     secretcode = "";
                 }
                 catch
@@ -158,9 +152,9 @@ namespace JaldaNix
 
                 dynamicuserid = await FetchDynamicUSERIDFromAuthzServer2();
 
-                if (dynamicuserid.ToString().Length > 100)
+                if (dynamicuserid.Length > 100)
                 {
-                    if (dynamicuserid.ToString().Contains("Error") || dynamicuserid.StartsWith("eyJhb"))
+                    if (dynamicuserid.Contains("Error") || dynamicuserid.StartsWith("eyJhb"))
                     {
                         return "Error: Login Failed. Try again [" + dynamicuserid + "]";
                     }
@@ -186,15 +180,13 @@ namespace JaldaNix
         {
             try
             {
-                string useremail = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
-                var appresource = GetUserResourceFromJWT(sessiontoken);
-
-                dynamic useremaildata = null;
+                string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+                dynamic sessiondata = null;
 
                 try
                 {
-                    useremaildata = JsonConvert.DeserializeObject(useremail);
-                    string forsure = useremaildata["useremail"];
+                    sessiondata = JsonConvert.DeserializeObject(sessionpayload);
+                    string useremail = sessiondata["useremail"];
 
                     return "Ok";
                 }
@@ -224,7 +216,7 @@ namespace JaldaNix
                 {
                     AES.KeySize = 256;
                     AES.BlockSize = 128;
-                    Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(decryptPas, decryptsalt, (int)16861);
+                    Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(decryptPas, decryptsalt, 16861);
                     AES.Key = key.GetBytes(AES.KeySize / 8);
                     AES.IV = key.GetBytes(AES.BlockSize / 8);
                     AES.Mode = CipherMode.CBC;
@@ -253,11 +245,11 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
                 byte[] iv = Encoding.UTF8.GetBytes(password + Reverse(password));
-                byte[] p1 = Encoding.UTF8.GetBytes(Data);
-                byte[] c1 = null;
+                byte[] plainbytes = Encoding.UTF8.GetBytes(Data);
+                byte[] cipherbytes = null;
 
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -266,7 +258,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -275,13 +267,13 @@ namespace JaldaNix
 
                         using (var cs = new CryptoStream(ms, AES.CreateEncryptor(), CryptoStreamMode.Write))
                         {
-                            cs.Write(p1, 0, p1.Length);
+                            cs.Write(plainbytes, 0, plainbytes.Length);
                             cs.Close();
                         }
-                        c1 = ms.ToArray();
+                        cipherbytes = ms.ToArray();
                     }
                 }
-                return Convert.ToBase64String(c1);
+                return Convert.ToBase64String(cipherbytes);
             }
             catch
             {
@@ -293,10 +285,10 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
                 byte[] iv = Encoding.UTF8.GetBytes(password + Reverse(password));
-                byte[] c1 = null;
+                byte[] cipherbytes = null;
 
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -305,7 +297,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -317,10 +309,10 @@ namespace JaldaNix
                             cs.Write(databytes, 0, databytes.Length);
                             cs.Close();
                         }
-                        c1 = ms.ToArray();
+                        cipherbytes = ms.ToArray();
                     }
                 }
-                return c1;
+                return cipherbytes;
             }
             catch
             {
@@ -332,8 +324,8 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
 
                 byte[] decipherbytes = null;
 
@@ -347,7 +339,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -374,8 +366,8 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, 3);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
 
                 byte[] decipherbytes = null;
 
@@ -388,7 +380,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -415,11 +407,11 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
                 byte[] iv = Encoding.UTF8.GetBytes(password + Reverse(password));
-                byte[] p1 = Encoding.UTF8.GetBytes(Data);
-                byte[] c1 = null;
+                byte[] plainbytes = Encoding.UTF8.GetBytes(Data);
+                byte[] cipherbytes = null;
 
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -428,7 +420,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -437,13 +429,13 @@ namespace JaldaNix
 
                         using (var cs = new CryptoStream(ms, AES.CreateEncryptor(), CryptoStreamMode.Write))
                         {
-                            cs.Write(p1, 0, p1.Length);
+                            cs.Write(plainbytes, 0, plainbytes.Length);
                             cs.Close();
                         }
-                        c1 = ms.ToArray();
+                        cipherbytes = ms.ToArray();
                     }
                 }
-                return Convert.ToBase64String(c1);
+                return Convert.ToBase64String(cipherbytes);
             }
             catch
             {
@@ -455,10 +447,10 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
                 byte[] iv = Encoding.UTF8.GetBytes(password + Reverse(password));
-                byte[] c1 = null;
+                byte[] cipherbytes = null;
 
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -467,7 +459,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -479,10 +471,10 @@ namespace JaldaNix
                             cs.Write(databytes, 0, databytes.Length);
                             cs.Close();
                         }
-                        c1 = ms.ToArray();
+                        cipherbytes = ms.ToArray();
                     }
                 }
-                return c1;
+                return cipherbytes;
             }
             catch
             {
@@ -494,8 +486,8 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
 
                 byte[] decipherbytes = null;
 
@@ -509,7 +501,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -535,8 +527,8 @@ namespace JaldaNix
         {
             try
             {
-                string part1 = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
-                int aleMode = Convert.ToInt32("0x" + part1.Trim(), 16);
+                string keyhex = BitConverter.ToString(Encoding.UTF8.GetBytes(password)).Replace("-", "").Substring(0, ALEModeCount);
+                int iterations = Convert.ToInt32("0x" + keyhex.Trim(), 16);
 
                 byte[] decipherbytes = null;
 
@@ -549,7 +541,7 @@ namespace JaldaNix
                         AES.KeySize = 256;
                         AES.BlockSize = 128;
 
-                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, aleMode, System.Security.Cryptography.HashAlgorithmName.SHA512);
+                        Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, iv, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512);
 
                         AES.Key = key.GetBytes(AES.KeySize / 8);
                         AES.IV = key.GetBytes(AES.BlockSize / 8);
@@ -597,7 +589,7 @@ namespace JaldaNix
 
         public static bool ValidateMessage(string codeverifier, string codechallenge)
         {
-            if (GenerateCodeChallenge(codeverifier).ToString().Trim() == codechallenge)
+            if (GenerateCodeChallenge(codeverifier).Trim() == codechallenge)
                 return true;
             else
                 return false;
@@ -666,7 +658,6 @@ namespace JaldaNix
         {
 
             string captchaid = GetCaptchaIDFromJWT();
-            string logintoken = GetLoginTokenFromJWT(sessiontoken);
 
             string data = HEClient.GetCaptchaForCaptchaId(captchaid).ConfigureAwait(false).GetAwaiter().GetResult();
 
@@ -709,7 +700,7 @@ namespace JaldaNix
 
                     if (selectedcaptcha != "")
                     {
-                        Int64.TryParse(selectedcaptcha.Split("|")[0].ToString(), out extractedminutes);
+                        Int64.TryParse(selectedcaptcha.Split("|")[0], out extractedminutes);
                         if (extractedminutes < minutes - 60)
                         {
                             captchas.Remove(selectedcaptcha);

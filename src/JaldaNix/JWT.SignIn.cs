@@ -209,15 +209,15 @@ namespace JaldaNix
             // field.
             if (requestedscope== "")
                 requestedscope = "DEFAULT";
-            string retvalue = "";
+            string clienttoken = "";
             Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string reshash = await GetASMSharedKey();
-            if (reshash != "")
+            string asmkey = await GetASMSharedKey();
+            if (asmkey != "")
             {
                 // Assembly.FullName has the form "Name, Version=a.b.c.d, Culture=...,
                 // PublicKeyToken=...". Its second comma-separated part is the "Version=..." text,
                 // and its hash is passed as the first argument.
-                retvalue = await PerformHttpWebRequest(Get512Hash((assembly.FullName.ToString().Split(','))[1].Trim()), vendorserviceurl + "/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", reshash), "").ConfigureAwait(false);
+                clienttoken = await PerformHttpWebRequest(Get512Hash(assembly.FullName.Split(',')[1].Trim()), vendorserviceurl + "/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", asmkey), "").ConfigureAwait(false);
             }
             else
             {
@@ -225,16 +225,16 @@ namespace JaldaNix
                 // lookup repeated once. The request is sent with whatever this second lookup
                 // returns, even if it is empty again.
                 asmsharedkey = "";
-                reshash = await GetASMSharedKey();
-                retvalue = await PerformHttpWebRequest(Get512Hash((assembly.FullName.ToString().Split(','))[1].Trim()), vendorserviceurl + "/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", reshash), "").ConfigureAwait(false);
+                asmkey = await GetASMSharedKey();
+                clienttoken = await PerformHttpWebRequest(Get512Hash(assembly.FullName.Split(',')[1].Trim()), vendorserviceurl + "/fetch-client-token", asmkgt + "|" + InternalHEClient2.EncryptMessageUsingSharedKey("www.vendor.example", "CLIENTTOKEN|" + authresponse + "|" + requestedscope + "|", asmkey), "").ConfigureAwait(false);
             }
             // An empty reply is read as the server being unreachable (-8).
-            if (retvalue != "")
+            if (clienttoken != "")
             {
-                string retloginToken = GetLoginTokenFromJWT(retvalue);
-                string retresourceId = GetUserResourceFromJWT(retvalue);
-                string retASMSharedKey = GetUserAuthSharedkeyFromJWT(retvalue);
-                long retKGT = GetKGTFromJWT(retvalue);
+                string retloginToken = GetLoginTokenFromJWT(clienttoken);
+                string retresourceId = GetUserResourceFromJWT(clienttoken);
+                string retASMSharedKey = GetUserAuthSharedkeyFromJWT(clienttoken);
+                long retKGT = GetKGTFromJWT(clienttoken);
                 if (retloginToken != "" && retresourceId != "" && retASMSharedKey != "" && retKGT > 0)
                 {
                     // Only the resource id has CRLF stripped here, and only after the emptiness
@@ -244,15 +244,15 @@ namespace JaldaNix
                     SetZaldaDor2Credentials(retloginToken, retresourceId, user.Trim(), clientpassword.Trim());
                     // When the returned token does not validate with its own shared key, -1 is
                     // returned. The credentials set just above stay in place.
-                    if(!ValidateTokenInternal(retvalue, retASMSharedKey).StartsWith("{\"uak\":"))
+                    if(!ValidateTokenInternal(clienttoken, retASMSharedKey).StartsWith("{\"uak\":"))
                     {
                         //can't fetch the properties inside this client JWT
                         return "-1";
                     }
                     // On success the raw client token is kept as this session's token and
                     // returned, not "Ok". Callers tell failure apart by the negative code strings.
-                    sessiontoken = retvalue;
-                    return retvalue;
+                    sessiontoken = clienttoken;
+                    return clienttoken;
                 }
                 else
                     return "-6"; // Not able to create new loginToken with the ASM micro-service with the TOTP provided

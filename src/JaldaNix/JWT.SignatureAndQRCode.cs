@@ -73,10 +73,10 @@ namespace JaldaNix
                 try
                 {
                     // Extract and decode JWT payload Base64URL sent by ZaldaDor Server
-                    string fukac = token.Split('.')[1].Replace("_", "/").Replace("-", "+");
-                    string fuka = new string('=', (4 - fukac.Length % 4) % 4);
-                    string sentfuka = fukac + fuka;
-                    string jsonString = Encoding.UTF8.GetString(Convert.FromBase64String(sentfuka));
+                    string base64payload = token.Split('.')[1].Replace("_", "/").Replace("-", "+");
+                    string padding = new string('=', (4 - base64payload.Length % 4) % 4);
+                    string paddedpayload = base64payload + padding;
+                    string jsonString = Encoding.UTF8.GetString(Convert.FromBase64String(paddedpayload));
 
                     // Deserialize to access encrypted datat
                     Dictionary<string, object> payload = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
@@ -256,19 +256,19 @@ namespace JaldaNix
                                 return "Error: Invalid Signing Key Detected. JWT Verification Failed";
                             }
 
-                            bool isv2 = false;
+                            bool alternateverification = false;
                             if (IsJWTSecure() == "false")
                             {
-                                isv2 = false;
+                                alternateverification = false;
                             }
                             else
                             {
-                                isv2 = true;
+                                alternateverification = true;
                             }
 
                             string decryptedtoken = "";
 
-                            if (!isv2)
+                            if (!alternateverification)
                             {
                                 try
                                 {
@@ -279,13 +279,13 @@ namespace JaldaNix
                                 }
                                 catch
                                 {
-                                    isv2 = true;
+                                    alternateverification = true;
                                 }
                             }
 
                             // Alternate Verification
 
-                            if (isv2)
+                            if (alternateverification)
                             {
                                 try
                                 {
@@ -293,23 +293,21 @@ namespace JaldaNix
 
                                     Dictionary<string, object> payload = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
 
-                                    string fuk8 = payload.GetValueOrDefault("encrypted").ToString();
+                                    string encryptedpayload = payload.GetValueOrDefault("encrypted").ToString();
 
-                                    string payloadJson = fetchbody(HEClient.DecryptMessageUsingSharedKey(fuk8, privatekey));
+                                    decryptedtoken = fetchbody(HEClient.DecryptMessageUsingSharedKey(encryptedpayload, privatekey));
 
-                                    decryptedtoken = payloadJson;
+                                    dynamic payloadobj = JsonConvert.DeserializeObject(decryptedtoken);
+                                    dynamic signingkeyhash = payloadobj["signingkeyhash"];
 
-                                    dynamic outtokenv1 = JsonConvert.DeserializeObject(decryptedtoken);
-                                    dynamic sprint = outtokenv1["signingkeyhash"];
+                                    string computedhash = Get512EncodedHash(sharedkey);
 
-                                    string hash4mine = Get512EncodedHash(sharedkey);
-
-                                    if (sprint.ToString().Trim() != hash4mine.ToString().Trim())
+                                    if (signingkeyhash.ToString().Trim() != computedhash.Trim())
                                     {
                                         return "Error: JWT Alternate Verification Failed. Signature Mismatch Detected";
                                     }
 
-                                    return payloadJson;
+                                    return decryptedtoken;
 
                                 }
                                 catch(Exception exp)
@@ -349,7 +347,7 @@ namespace JaldaNix
         {
             try
             {
-                string fukineedthis = new AsciiQRCode(new QRCodeGenerator().CreateQrCode(QRData, QRCodeGenerator.ECCLevel.L, false, false, QRCodeGenerator.EciMode.Default, -1)).GetGraphic(1, "██", "  ", true, "\n");
+                string qrcodetext = new AsciiQRCode(new QRCodeGenerator().CreateQrCode(QRData, QRCodeGenerator.ECCLevel.L, false, false, QRCodeGenerator.EciMode.Default, -1)).GetGraphic(1, "██", "  ", true, "\n");
 
                 Console.ResetColor();
                 Console.ForegroundColor = ConsoleColor.White;
@@ -365,7 +363,7 @@ namespace JaldaNix
                 Console.BackgroundColor = ConsoleColor.Blue;
                 Console.OutputEncoding = System.Text.Encoding.Default;
 
-                Console.WriteLine(fukineedthis);
+                Console.WriteLine(qrcodetext);
 
                 Console.ResetColor();
                 Console.ForegroundColor = ConsoleColor.White;
@@ -382,7 +380,7 @@ namespace JaldaNix
         /// <param name="QRData"></param>
         public static void DisplayQRCodeLink(string IdentityToken, string Code, string QRData)
         {
-            if (IdentityToken.ToString().Trim().ToUpper() == "EMAIL IDENTITY" || IdentityToken.ToString().Trim().ToUpper() == "RESOURCE IDENTITY")
+            if (IdentityToken.Trim().ToUpper() == "EMAIL IDENTITY" || IdentityToken.Trim().ToUpper() == "RESOURCE IDENTITY")
             {
                 Console.WriteLine("");
                 Console.WriteLine("If you are having Trouble scanning the the above QR Code, alternatively you can paste the below URL in any browser and scan the QR Code usign ZaldaDor " + IdentityToken + " Token to reveal the Secret Code");

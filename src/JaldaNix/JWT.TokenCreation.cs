@@ -22,24 +22,24 @@ namespace JaldaNix
             {
                 string codeverifier = GenerateCodeVerifier();
                 string codechallenge = GenerateCodeChallenge(codeverifier);
-                var nodepetrequest = BuildResourceEncryptedIDReqToToknServer(clientid, codeverifier, codechallenge, tokenserverurl);
-                string encryptedtoken = "";
-                string respfrompetserver = (PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-resourceid", nodepetrequest, "")).ConfigureAwait(false).GetAwaiter().GetResult();
-                string onedecryptedresp = (ValidateTokenDirect(respfrompetserver));
-                if (onedecryptedresp.Length > 0)
+                var request = BuildResourceEncryptedIDReqToToknServer(clientid, codeverifier, codechallenge, tokenserverurl);
+                string clientlogincode = "";
+                string reply = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-resourceid", request, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                string validresponse = ValidateTokenDirect(reply);
+                if (validresponse.Length > 0)
                 {
                     dynamic respjson = null;
                     try
                     {
 
-                        respjson = JsonConvert.DeserializeObject<dynamic>(onedecryptedresp);
-                        encryptedtoken = respjson["BODY"].ToString().Split('|')[1].ToString().Trim();
+                        respjson = JsonConvert.DeserializeObject<dynamic>(validresponse);
+                        clientlogincode = respjson["BODY"].ToString().Split('|')[1].Trim();
                     }
                     catch
                     {
                         return "";
                     }
-                    return encryptedtoken + "|" + codeverifier + "|" + codechallenge;
+                    return clientlogincode + "|" + codeverifier + "|" + codechallenge;
                 }
 
 
@@ -57,7 +57,6 @@ namespace JaldaNix
         #region Jose
         public string CreateEncryptedJWTTokenUsingSharedKeyWithClientId(string Audience, int ExpiryInMinutes, long kgt, string sharedkey, string clientid, string useridentifier)
         {
-            using SHA256 sha = SHA256.Create();
             try
             {
                 _payload.Remove("iss");
@@ -94,7 +93,7 @@ namespace JaldaNix
                           {"encrypted",  HEClient.EncryptMessageUsingSharedKey(Audience, msg.Trim(),sharedkey)}
                     };
 
-                var hd = "";
+                var token = "";
                 try
                 {
                     Dictionary<string, Object> headers = new Dictionary<string, Object>
@@ -110,24 +109,23 @@ namespace JaldaNix
                         {"UserIdentifier",useridentifier},
                         {"unsecured",false}
                     };
-                    hd = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
+                    token = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
 
                 }
                 catch
                 {
-                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
+                    token = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
 
-                return hd;
+                return token;
 
         }
                     return "Error: Unable to Generate JSON Web Token. Try again...";
         }
         public string CreateEncryptedJWTTokenUsingSharedKey(string Audience, int ExpiryInMinutes, long kgt, string sharedkey)
         {
-            using SHA256 sha = SHA256.Create();
             try
             {
                 _payload.Remove("iss");
@@ -165,7 +163,7 @@ namespace JaldaNix
                           {"encrypted",  HEClient.EncryptMessageUsingSharedKey(Audience, msg.Trim(),sharedkey)}
                     };
 
-                var hd = "";
+                var token = "";
                 try
                 {
                     Dictionary<string, Object> headers = new Dictionary<string, Object>
@@ -179,17 +177,17 @@ namespace JaldaNix
                         {"kgt", kgt},
                         {"unsecured",false}
                     };
-                    hd = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
+                    token = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
 
                 }
                 catch
                 {
-                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
+                    token = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
 
-                return hd;
+                return token;
 
         }
                     return "Error: Unable to Generate JSON Web Token. Try again...";
@@ -197,7 +195,6 @@ namespace JaldaNix
         }
         public string CreateEncryptedJWTTokenUsingSharedKeyV2(string Audience, int ExpiryInMinutes, long kgt, string sharedkey)
         {
-            using SHA256 sha = SHA256.Create();
             try
             {
 
@@ -236,7 +233,7 @@ namespace JaldaNix
                           {"encrypted",  HEClient.EncryptMessageUsingSharedKeyV2(Audience, msg.Trim(),sharedkey)}
                     };
 
-                var hd = "";
+                var token = "";
                 try
                 {
                     Dictionary<string, Object> headers = new Dictionary<string, Object>
@@ -251,17 +248,17 @@ namespace JaldaNix
                         {"unsecured",false},
                         {"isv2",true}
                     };
-                    hd = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
+                    token = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
 
                 }
                 catch
                 {
-                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
+                    token = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
 
-                return hd;
+                return token;
 
         }
                     return "Error: Unable to Generate JSON Web Token. Try again...";
@@ -271,7 +268,6 @@ namespace JaldaNix
 
         public string CreateEncryptedJWTToken(string Audience, int ExpiryInMinutes)
         {
-            using SHA256 sha = SHA256.Create();
             try
             {
                 _payload.Remove("iss");
@@ -310,7 +306,7 @@ namespace JaldaNix
                           {"encrypted",  HEClient.EncryptMessageUsingSharedKey(Audience, msg.Trim(),sharedkey)}
                     };
 
-                var hd = "";
+                var token = "";
                 try
                 {
                     Dictionary<string, Object> headers = new Dictionary<string, Object>
@@ -324,17 +320,17 @@ namespace JaldaNix
                         {"kgt", kgt},
                         {"unsecured",false}
                     };
-                    hd = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
+                    token = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
 
                 }
                 catch 
                 {
-                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
+                    token = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
 
-                return hd;
+                return token;
 
         }
 
@@ -343,7 +339,6 @@ namespace JaldaNix
 
         public string CreateEncryptedJWTTokenDirect(string Audience, int ExpiryInMinutes)
         {
-            using SHA256 sha = SHA256.Create();
             try
             {
                 _payload.Remove("iss");
@@ -382,7 +377,7 @@ namespace JaldaNix
                           {"encrypted",  HEClient.EncryptMessageUsingSharedKey(Audience, msg.Trim(),sharedkey)}
                     };
 
-                var hd = "";
+                var token = "";
                 try
                 {
                     Dictionary<string, Object> headers = new Dictionary<string, Object>
@@ -396,17 +391,17 @@ namespace JaldaNix
                         {"kgt", kgt},
                         {"unsecured",false}
                     };
-                    hd = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
+                    token = Jose.JWT.Encode(payload, System.Text.UTF8Encoding.UTF8.GetBytes(randompassword), Jose.JwsAlgorithm.HS256, headers);
 
                 }
                 catch
                 {
-                    hd = "Error: Unable to Generate JSON Web Token. Try again...";
+                    token = "Error: Unable to Generate JSON Web Token. Try again...";
 
                 }
 
 
-                return hd;
+                return token;
 
         }
 

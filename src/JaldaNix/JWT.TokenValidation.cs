@@ -21,7 +21,7 @@ namespace JaldaNix
 {
     public partial class JWT
     {
-        private static String xPerformHttpWebRequest(String bearertoken, String httpurl, String Body, String contenttype)
+        private static String PerformHttpWebRequestSync(String bearertoken, String httpurl, String Body, String contenttype)
         {
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(httpurl);
             if (contenttype == null || contenttype == "")
@@ -48,8 +48,7 @@ namespace JaldaNix
                 using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 if (httpResponse.StatusCode.ToString() == "OK")
                 {
-                    var result = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd().ToString();
-                    return result;
+                    return new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
                 }
                 else
                 {
@@ -71,15 +70,14 @@ namespace JaldaNix
             try
             {
                 //use HttpMessage object instead
-                var httpWebRequest = new HttpRequestMessage(HttpMethod.Post, httpurl);
+                var request = new HttpRequestMessage(HttpMethod.Post, httpurl);
 
-                httpWebRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearertoken);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearertoken);
 
                 //pass the new data
-                httpWebRequest.Content = new StringContent(Body, Encoding.UTF8, "application/text");
+                request.Content = new StringContent(Body, Encoding.UTF8, "application/text");
 
-                var httpResponse = new HttpResponseMessage();
-                httpResponse = await (xhttpClient.SendAsync(httpWebRequest).ConfigureAwait(false));
+                var httpResponse = await httpClient.SendAsync(request).ConfigureAwait(false);
 
                 httpResponse.EnsureSuccessStatusCode();
                 return await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -97,15 +95,14 @@ namespace JaldaNix
             try
             {
                 //use HttpMessage object instead
-                var httpWebRequest = new HttpRequestMessage(HttpMethod.Get, httpurl);
+                var request = new HttpRequestMessage(HttpMethod.Get, httpurl);
 
-                httpWebRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearertoken);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearertoken);
 
                 //pass the new data
-                httpWebRequest.Content = new StringContent(Body, Encoding.UTF8, "application/text");
+                request.Content = new StringContent(Body, Encoding.UTF8, "application/text");
 
-                var httpResponse = new HttpResponseMessage();
-                httpResponse = await (xhttpClient.SendAsync(httpWebRequest).ConfigureAwait(false));
+                var httpResponse = await httpClient.SendAsync(request).ConfigureAwait(false);
                 httpResponse.EnsureSuccessStatusCode();
                 return await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
 
@@ -125,14 +122,12 @@ namespace JaldaNix
                 {
                     if (!IsJWTExpired(token))
                     {
-                        string jwtInput = token;
-                        JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadToken(jwtInput) as JwtSecurityToken;
+                        JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadToken(token) as JwtSecurityToken;
                         if (resownersharedkey != "")
                         {
-                            String pubpeerpk = fetchbody(HEClient.DecryptMessageUsingSharedKey(jwtToken.Header.Kid, issuersharedkey));
-                            String decodeds = pubpeerpk;
+                            String signingkey = fetchbody(HEClient.DecryptMessageUsingSharedKey(jwtToken.Header.Kid, issuersharedkey));
 
-                            if (decodeds.Trim() == "")
+                            if (signingkey.Trim() == "")
                             { return "Error: Invalid Signing Key Detected. JWT Verification Failed"; }
 
                             bool alternateverification = false;
@@ -150,7 +145,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    var json = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
+                                    var json = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                                     string cipher64text = dict.GetValueOrDefault("encrypted").ToString();
                                     plaintext = fetchbody(HEClient.DecryptMessageForUAK(cipher64text, resownersharedkey));
@@ -168,12 +163,12 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
+                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(tokenbody);
                                     string cipher64text = dict.GetValueOrDefault("encrypted").ToString();
                                     plaintext = fetchbody(HEClient.DecryptMessageForUAK(cipher64text, resownersharedkey));
                                     dynamic value = JsonConvert.DeserializeObject<object>(plaintext);
-                                    if (value["signingkeyhash"].ToString().Trim() == Get512EncodedHash(decodeds).ToString().Trim())
+                                    if (value["signingkeyhash"].ToString().Trim() == Get512EncodedHash(signingkey).Trim())
                                     { return plaintext; } else { return "Error: JWT Alternate Verification Failed. Signature Mismatch Detected"; }
                                 }
                                 catch (Exception e)
@@ -209,35 +204,33 @@ namespace JaldaNix
         {
             using (var sha256 = SHA256.Create())
             {
-                bool v2ver = false;
+                bool isv2 = false;
                 try
                 {
                     if (!IsJWTExpired(token))
                     {
-                        string jwtInput = token;
-                        JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadToken(jwtInput) as JwtSecurityToken;
+                        JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadToken(token) as JwtSecurityToken;
 
                         try
                         {
                             if (IsJWTV2(token).ToUpper()=="TRUE")
                             {
-                                v2ver = true;
+                                isv2 = true;
                             }
                             else
                             {
-                                v2ver = false;
+                                isv2 = false;
                             }
                         }
                         catch
                         {
-                            v2ver = false;
+                            isv2 = false;
                         }
                         if (sharedkey != "")
                         {
-                            String pubpeerpk = fetchbody(HEClient.DecryptMessageUsingSharedKey(jwtToken.Header.Kid, sharedkey));
-                            String decodeds = pubpeerpk;
+                            String signingkey = fetchbody(HEClient.DecryptMessageUsingSharedKey(jwtToken.Header.Kid, sharedkey));
 
-                            if (decodeds.Trim() == "")
+                            if (signingkey.Trim() == "")
                             { return "Error: Invalid Signing Key Detected. JWT Verification Failed"; }
                             
                             bool alternateverification = false;
@@ -255,9 +248,9 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    var json = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
+                                    var json = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
-                                    if (v2ver)
+                                    if (isv2)
                                     {
                                         plaintext = fetchbody(HEClient.DecryptMessageUsingSharedKeyV2(dict.GetValueOrDefault("encrypted").ToString(), sharedkey));
                                     }
@@ -279,9 +272,9 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
+                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(tokenbody);
-                                    if (v2ver)
+                                    if (isv2)
                                     {
                                         plaintext = fetchbody(HEClient.DecryptMessageUsingSharedKeyV2(dict.GetValueOrDefault("encrypted").ToString(), sharedkey));
                                     }
@@ -291,7 +284,7 @@ namespace JaldaNix
                                     }
 
                                     dynamic value = JsonConvert.DeserializeObject<object>(plaintext);
-                                    if (value["signingkeyhash"].ToString().Trim() == Get512EncodedHash(decodeds).ToString().Trim())
+                                    if (value["signingkeyhash"].ToString().Trim() == Get512EncodedHash(signingkey).Trim())
                                     { return plaintext; } else { return "Error: JWT Alternate Verification Failed. Signature Mismatch Detected"; }
                                 }
                                 catch (Exception e)
@@ -331,14 +324,12 @@ namespace JaldaNix
                 {
                     if (!IsJWTExpired(token))
                     {
-                        string jwtInput = token;
-                        JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadToken(jwtInput) as JwtSecurityToken;
+                        JwtSecurityToken jwtToken = new JwtSecurityTokenHandler().ReadToken(token) as JwtSecurityToken;
                         if (sharedkey != "")
                         {
-                            String pubpeerpk = fetchbody(InternalHEClient.DecryptMessageUsingSharedKey(jwtToken.Header.Kid, sharedkey));
-                            String decodeds = pubpeerpk;
+                            String signingkey = fetchbody(InternalHEClient.DecryptMessageUsingSharedKey(jwtToken.Header.Kid, sharedkey));
 
-                            if (decodeds.Trim() == "")
+                            if (signingkey.Trim() == "")
                             { return "Error: Invalid Signing Key Detected. JWT Verification Failed"; }
 
                             bool alternateverification = false;
@@ -356,7 +347,7 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    var json = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
+                                    var json = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                                     string cipher64text = dict.GetValueOrDefault("encrypted").ToString();
                                     plaintext = fetchbody(InternalHEClient.DecryptMessageUsingSharedKey(cipher64text, sharedkey));
@@ -374,12 +365,12 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(decodeds), JwsAlgorithm.HS256);
+                                    String tokenbody = Jose.JWT.Decode(token, UTF8Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256);
                                     var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(tokenbody);
                                     string cipher64text = dict.GetValueOrDefault("encrypted").ToString();
                                     plaintext = fetchbody(InternalHEClient.DecryptMessageUsingSharedKey(cipher64text, sharedkey));
                                     dynamic value = JsonConvert.DeserializeObject<object>(plaintext);
-                                    if (value["signingkeyhash"].ToString().Trim() == Get512EncodedHash(decodeds).ToString().Trim())
+                                    if (value["signingkeyhash"].ToString().Trim() == Get512EncodedHash(signingkey).Trim())
                                     { return plaintext; } else { return "Error: JWT Alternate Verification Failed. Try with a new session."; }
                                 }
                                 catch (Exception e)

@@ -39,52 +39,52 @@ namespace JaldaNix
                             if (signingKey.Trim() == "")
                                 return "Error: Invalid Signing Key Detected. JWT Verification Failed";
 
-                            bool alternateProcessing = false;
+                            bool alternateverification = false;
 
                             if (IsJWTSecure() == "false")
                             {
-                                alternateProcessing = false;
+                                alternateverification = false;
                             }
                             else
                             {
-                                alternateProcessing = true;
+                                alternateverification = true;
                             }
 
                             string Plaintext = "";
 
-                            if (!alternateProcessing)
+                            if (!alternateverification)
                             {
                                 try
                                 {
-                                    var securedpayloaddeocded = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, Encoding.UTF8.GetBytes(signingKey), JwsAlgorithm.HS256));
+                                    var securedpayloaddecoded = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, Encoding.UTF8.GetBytes(signingKey), JwsAlgorithm.HS256));
 
-                                    Plaintext = fetchbody(HEClient.DecryptMessageUsingSharedKey(securedpayloaddeocded.GetValueOrDefault("encrypted").ToString(), SharedKey));
+                                    Plaintext = fetchbody(HEClient.DecryptMessageUsingSharedKey(securedpayloaddecoded.GetValueOrDefault("encrypted").ToString(), SharedKey));
 
                                 }
                                 catch
                                 {
-                                    alternateProcessing = true;
+                                    alternateverification = true;
                                 }
                             }
 
 
-                            if (alternateProcessing)
+                            if (alternateverification)
                             {
 
                                 try
                                 {
                                     var decodedpayload = Jose.JWT.Decode(token, Encoding.UTF8.GetBytes(signingKey), JwsAlgorithm.HS256);  // Fetch payload from the Compact JWT Token once its signature verifies.
 
-                                    var securedpayloaddeocded = JsonConvert.DeserializeObject<Dictionary<string, object>>(decodedpayload);
+                                    var securedpayloaddecoded = JsonConvert.DeserializeObject<Dictionary<string, object>>(decodedpayload);
 
-                                    Plaintext = fetchbody(HEClient.DecryptMessageUsingSharedKey(securedpayloaddeocded.GetValueOrDefault("encrypted").ToString(), SharedKey));
+                                    Plaintext = fetchbody(HEClient.DecryptMessageUsingSharedKey(securedpayloaddecoded.GetValueOrDefault("encrypted").ToString(), SharedKey));
 
                                     var plaintexttest = JsonConvert.DeserializeObject<dynamic>(Plaintext);  // test if Plaintext is in Json format
 
-                                    dynamic Computedsignaturehash = plaintexttest["signingkeyhash"];
+                                    dynamic sentsignaturehash = plaintexttest["signingkeyhash"];
                                     string SigningKeyhash = Get512EncodedHash(signingKey);
 
-                                    if (Computedsignaturehash.ToString().Trim() == SigningKeyhash.ToString().Trim())
+                                    if (sentsignaturehash.ToString().Trim() == SigningKeyhash.Trim())
                                         return Plaintext;
                                     else
                                         return "Error: JWT Alternate Verification Failed. Signature Mismatch Detected";
@@ -172,10 +172,10 @@ namespace JaldaNix
                     _payload.Add("audemail", destination);
                     string randompassword = FetchRandomPassword();
                     _payload.Add("signingkeyhash", Get512EncodedHash(randompassword));
-                    string PayLoad = JsonConvert.SerializeObject(_payload); // Convert the Dictionary to JSON implementation for future Use...
+                    string payloadjson = JsonConvert.SerializeObject(_payload); // Convert the Dictionary to JSON implementation for future Use...
 
                     Dictionary<string, object> payload = new Dictionary<string, object>();
-                    string encmsg = HEClient.EncryptMessageUsingUAK(Audience, PayLoad.Trim(), uak, resourcesharedkey);
+                    string encmsg = HEClient.EncryptMessageUsingUAK(Audience, payloadjson.Trim(), uak, resourcesharedkey);
                     payload.Add("encrypted", encmsg);
 
                     string Token = "";
@@ -213,18 +213,18 @@ namespace JaldaNix
         {
             try
             {
-                string client = "CLIENT-ID-SECRET|" + clientcode + "|" + GetResourceNameFromJWT(token);
+                string bodymsg = "CLIENT-ID-SECRET|" + clientcode + "|" + GetResourceNameFromJWT(token);
 
                 ClearAllPayloadItems();
-                AddPayloadItem("BODY", client);
-                string authmsg = CreateEncryptedJWTTokenUsingSharedKey("auth.vendor.example", 2, kgt, authsharedkey);
-                string SendData = PerformHttpWebRequest(selflogintoken, vendorserviceurl + "/fetch-auth-clientsk", authmsg, "").ConfigureAwait(false).GetAwaiter().GetResult();
-                string Outerlayersk = ValidateTokenUsingSharedKey(SendData, authsharedkey);
+                AddPayloadItem("BODY", bodymsg);
+                string requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.vendor.example", 2, kgt, authsharedkey);
+                string reply = PerformHttpWebRequest(selflogintoken, vendorserviceurl + "/fetch-auth-clientsk", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                string validatedreply = ValidateTokenUsingSharedKey(reply, authsharedkey);
 
-                if (Outerlayersk.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey"))
+                if (validatedreply.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey"))
                 {
-                    dynamic sharedkey = JsonConvert.DeserializeObject<dynamic>(Outerlayersk);
-                    return (sharedkey["BODY"].ToString().Split("|")[2]);
+                    dynamic replydata = JsonConvert.DeserializeObject<dynamic>(validatedreply);
+                    return replydata["BODY"].ToString().Split("|")[2];
                 }
                 else
                     return "";
@@ -240,18 +240,18 @@ namespace JaldaNix
         {
             try
             {
-                string client = "CLIENT-ID-SECRET|" + clientcode + "|" + claimowner;
+                string bodymsg = "CLIENT-ID-SECRET|" + clientcode + "|" + claimowner;
 
                 ClearAllPayloadItems();
-                AddPayloadItem("BODY", client);
-                string authmsg = CreateEncryptedJWTTokenUsingSharedKey("auth.vendor.example", 2, kgt, authsharedkey);
-                string SendData = PerformHttpWebRequest(selflogintoken, vendorserviceurl + "/fetch-auth-clientsk", authmsg, "").ConfigureAwait(false).GetAwaiter().GetResult();
-                string Outerlayersk = ValidateTokenUsingSharedKey(SendData, authsharedkey);
+                AddPayloadItem("BODY", bodymsg);
+                string requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.vendor.example", 2, kgt, authsharedkey);
+                string reply = PerformHttpWebRequest(selflogintoken, vendorserviceurl + "/fetch-auth-clientsk", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                string validatedreply = ValidateTokenUsingSharedKey(reply, authsharedkey);
 
-                if (Outerlayersk.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey"))
+                if (validatedreply.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey"))
                 {
-                    dynamic sharedkey = JsonConvert.DeserializeObject<dynamic>(Outerlayersk);
-                    return (sharedkey["BODY"].ToString().Split("|")[2]);
+                    dynamic replydata = JsonConvert.DeserializeObject<dynamic>(validatedreply);
+                    return replydata["BODY"].ToString().Split("|")[2];
                 }
                 else
                     return "";

@@ -25,7 +25,7 @@ namespace JaldaNix
             _payload = new Dictionary<string, Object>();
             destinationkeys = new Dictionary<string, string>();
             pkcelist = new Dictionary<string, string>();
-            xhttpClient ??= new HttpClient();
+            httpClient ??= new HttpClient();
             sessiontoken = clientcode = dynamicuserid = selectedcaptcha = captchacode = secretcode = "";
             codeverifier = codechallenge = clientscope = requestedscope = asmkgt = asmsharedkey = pk = "";
             ALEModeCount = 5;
