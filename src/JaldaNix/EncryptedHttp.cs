@@ -81,7 +81,7 @@ namespace JaldaNix
 
             int outputBlocks = checked(inputBlocks * OutputBlockSize);
 
-            byte[] output = new byte[inputCount];
+            byte[] output;
 
             byte[] input = new byte[inputCount];
 
@@ -111,7 +111,7 @@ namespace JaldaNix
                 return Array.Empty<byte>();
             }
 
-            byte[] output = new byte[66];
+            byte[] output;
 
             try
             {
@@ -208,7 +208,7 @@ namespace JaldaNix
 
             int outputBlocks = checked(inputBlocks * OutputBlockSize);
 
-            byte[] output = new byte[inputCount];
+            byte[] output;
 
             byte[] input = new byte[inputCount];
 
@@ -242,7 +242,7 @@ namespace JaldaNix
                 return Array.Empty<byte>();
             }
 
-            byte[] output = new byte[120];
+            byte[] output;
 
             try
             {
@@ -339,7 +339,7 @@ namespace JaldaNix
 
             // && binds tighter than ||. The body is decrypted when the Provider header marks it
             // encrypted, and always when running in a browser, whatever the header says.
-            if (!String.IsNullOrEmpty(providertype.ToString()) && providertype.ToString() == "ZaldaDor-Encrypted" || RuntimeInformation.OSDescription.ToString() == "Browser")
+            if (!String.IsNullOrEmpty(providertype) && providertype == "ZaldaDor-Encrypted" || RuntimeInformation.OSDescription == "Browser")
             {
 
                 ICryptoTransform decryptor = new CreateDecryptorStrong(ref _session, _destination);
@@ -388,11 +388,11 @@ namespace JaldaNix
             if (session == null) throw new ArgumentNullException("session");
             if (session.handlerdestination == null) throw new ArgumentNullException("handlerdestination");
 
-            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, session.handlerdestination);
+            ICryptoTransform encryptor = new CreateEncryptorStrong(ref session, session.handlerdestination);
 
             using (MemoryStream msEncrypt = new MemoryStream())
             {
-                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor1, CryptoStreamMode.Write))
+                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                 {
                     csEncrypt.Write(content, 0, content.Length);
                     // Close must come before ToArray so the final partial block is written into
@@ -413,11 +413,11 @@ namespace JaldaNix
             if (destination == null) throw new ArgumentNullException("destination");
             if (session == null) throw new ArgumentNullException("session");
 
-            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, destination);
+            ICryptoTransform encryptor = new CreateEncryptorStrong(ref session, destination);
 
             using (MemoryStream msEncrypt = new MemoryStream())
             {
-                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor1, CryptoStreamMode.Write))
+                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                 {
                     csEncrypt.Write(content, 0, content.Length);
                     csEncrypt.Close();
@@ -449,10 +449,10 @@ namespace JaldaNix
             if (session == null) throw new ArgumentNullException("session");
             if (session.handlerdestination == null) throw new ArgumentNullException("handlerdestination");
 
-            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, session.handlerdestination);
+            ICryptoTransform encryptor = new CreateEncryptorStrong(ref session, session.handlerdestination);
             using (MemoryStream msEncrypt = new MemoryStream())
             {
-                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor1, CryptoStreamMode.Write))
+                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                 {
                     csEncrypt.Write(content, offset, count);
                     csEncrypt.Close();
@@ -484,10 +484,10 @@ namespace JaldaNix
             if (session == null) throw new ArgumentNullException("session");
             if (destination == null) throw new ArgumentNullException("destination");
 
-            ICryptoTransform encryptor1 = new CreateEncryptorStrong(ref session, destination);
+            ICryptoTransform encryptor = new CreateEncryptorStrong(ref session, destination);
             using (MemoryStream msEncrypt = new MemoryStream())
             {
-                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor1, CryptoStreamMode.Write))
+                using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                 {
                     csEncrypt.Write(content, offset, count);
                     csEncrypt.Close();

@@ -20,7 +20,7 @@ namespace JaldaNix
         /// </summary>
         public async Task<string> RetrieveASKFromTokenAuthzServer2(string destination)
         {
-            string gsharedkeyToken = "", oauthtoken = "", tsharedkey = "", kgt = "";
+            string tokenserver = "", logintoken = "", tokenserversharedkey = "", uak = "";
             bool isexceptionraised = false;
 
             dynamic map = null;
@@ -30,11 +30,11 @@ namespace JaldaNix
 
             try {
                 map = JsonConvert.DeserializeObject(validatedtokendata);
-                oauthtoken = GetLoginTokenFromJWT(sessiontoken);
+                logintoken = GetLoginTokenFromJWT(sessiontoken);
 
-                gsharedkeyToken = map["tokenserver"];
-                tsharedkey = map["tokenserversharedkey"];
-                kgt = map["uak"];
+                tokenserver = map["tokenserver"];
+                tokenserversharedkey = map["tokenserversharedkey"];
+                uak = map["uak"];
             }
             catch
             {
@@ -45,8 +45,8 @@ namespace JaldaNix
 
             if(isexceptionraised == false)
             {
-                String plaintext = "Authenticated User Claim|" + map["useremail"] + "|" + oauthtoken;
-                string encryptedclaim = HEClient.EncryptMessageUsingUAK(gsharedkeyToken, plaintext, kgt, tsharedkey);
+                String plaintext = "Authenticated User Claim|" + map["useremail"] + "|" + logintoken;
+                string encryptedclaim = HEClient.EncryptMessageUsingUAK(tokenserver, plaintext, uak, tokenserversharedkey);
                 if (encryptedclaim != "")
                 {
                     ClearAllPayloadItems();
@@ -57,7 +57,7 @@ namespace JaldaNix
                     AddPayloadItem("Destination", destination);
                     AddPayloadItem("ProtectionHash", protectionhash);
                     AddPayloadItem("ClientScope", FetchClientScope());
-                    string fetchaskrequest = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(gsharedkeyToken, 2, GetKGTFromJWT(sessiontoken), tsharedkey, clientid, Get512Hash(oauthtoken));
+                    string fetchaskrequest = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(logintoken));
 
                     string ret = "";
                     // At most two attempts, with a 3 second blocking sleep after each empty reply,
@@ -71,7 +71,7 @@ namespace JaldaNix
 
                     try
                     {
-                        string validatedretdata = ValidateTokenUsingSharedKey(ret, tsharedkey);
+                        string validatedretdata = ValidateTokenUsingSharedKey(ret, tokenserversharedkey);
                         string CodeVerifier = "";
                         string CodeChallenge = "";
                         map = JsonConvert.DeserializeObject(validatedretdata);

@@ -51,21 +51,21 @@ namespace JaldaNix
                     AddPayloadItem("Destination", destination);
                     var tosend = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken),
                         tokenserversharedkey, clientid, Get512Hash(loginToken));
-                    string server = "";
-                    for (int i = 0; ((server == "") && (i < 2)); i++)
+                    string reply = "";
+                    for (int i = 0; ((reply == "") && (i < 2)); i++)
                     {
-                        server = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-access-token", tosend, "").ConfigureAwait(false).GetAwaiter().GetResult();
-                        if (server == "")
+                        reply = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-access-token", tosend, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                        if (reply == "")
                             Thread.Sleep(3000);
                     }
                     try
                     {
-                        obj = JsonConvert.DeserializeObject<dynamic>(ValidateTokenUsingSharedKey(server, tokenserversharedkey));
-                        return (obj["BODY"]).ToString();
+                        obj = JsonConvert.DeserializeObject<dynamic>(ValidateTokenUsingSharedKey(reply, tokenserversharedkey));
+                        return obj["BODY"].ToString();
                     }
                     catch
                     {
-                        return server;
+                        return reply;
                     }
                 }
                 else

@@ -23,17 +23,17 @@ namespace JaldaNix
                 // Two calls on the same instance must therefore not overlap.
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", bodymsg);
-                String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
+                String requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
                 // Blocks on the async request. Any exception it raises is caught below and
                 // reported as "".
-                String response = PerformHttpWebRequest(selflogintoken, zaldadorserviceurl + "/check-client-scopes", zipjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                String response = PerformHttpWebRequest(selflogintoken, zaldadorserviceurl + "/check-client-scopes", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 string output = ValidateTokenUsingSharedKey(response, authsharedkey);
                 // The reply must contain both the approval marker and the service name somewhere
                 // in its validated text before BODY is read.
                 if (output.Contains("CLIENT-SCOPE-APPROVED-BY") && output.Contains("auth.zaldador.example"))
                 {
                     var values = JsonConvert.DeserializeObject<dynamic>(output);
-                    return (string)(values["BODY"].ToString());
+                    return values["BODY"].ToString();
                 }
                 else
                 {
@@ -54,10 +54,10 @@ namespace JaldaNix
                 string bodymsg = "RESOURCE-LOGIN-TOKEN-REQ|" + clientcode + "|" + resourcelogintoken + "|" + req2zaldador + "|";
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", bodymsg);
-                String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
+                String requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
                 // Unlike the other fetch methods, this one returns the reply as received, without
                 // ValidateTokenUsingSharedKey or a marker check.
-                String response = HEClient.GetSharedKeyForClientApp(zipjwt).ConfigureAwait(false).GetAwaiter().GetResult();
+                String response = HEClient.GetSharedKeyForClientApp(requestjwt).ConfigureAwait(false).GetAwaiter().GetResult();
                 return response;
             }
             catch
@@ -73,13 +73,13 @@ namespace JaldaNix
                 string bodymsg = "CLIENT-ID-SECRET|" + clientcode + "|" + resourcelogintoken + "|" + source + "|" + destination;
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", bodymsg);
-                String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
-                string response = HEClient.GetSharedKeyForClientApp(zipjwt).ConfigureAwait(false).GetAwaiter().GetResult();
+                String requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
+                string response = HEClient.GetSharedKeyForClientApp(requestjwt).ConfigureAwait(false).GetAwaiter().GetResult();
                 string output = ValidateTokenUsingSharedKey(response, authsharedkey);
                 if (output.Contains("CLIENT-APP-NAME-WITH-SecretSharedkey") && output.Contains("auth.zaldador.example"))
                 {
                     var values = JsonConvert.DeserializeObject<dynamic>(output);
-                    return (string)(values["BODY"].ToString());
+                    return values["BODY"].ToString();
                 }
                 else
                 {
@@ -100,8 +100,8 @@ namespace JaldaNix
                 string bodymsg = "EXTERNAL-TS-ASK|" + destinationclientcode + "|" + identitytoken + "|" + source + "|" + destinationts;
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", bodymsg);
-                String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
-                String response = PerformHttpWebRequest(selflogintoken, zaldadorserviceurl + "/get-externalid", zipjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                String requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
+                String response = PerformHttpWebRequest(selflogintoken, zaldadorserviceurl + "/get-externalid", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 string output = ValidateTokenUsingSharedKey(response, authsharedkey);
                 // Only the marker is checked here, not the service name.
                 if (output.Contains("EXTERNAL-TS-ASK-WITH-SecretSharedkey"))
@@ -109,7 +109,7 @@ namespace JaldaNix
                     var values = JsonConvert.DeserializeObject<dynamic>(output);
                     // Returns the second '|'-separated field of BODY. For example, "X|abc|d" gives
                     // "abc". A body with no '|' throws, which the catch turns into "".
-                    return (((string)(values["BODY"].ToString())).Split("|"))[1];
+                    return values["BODY"].ToString().Split("|")[1];
                 }
                 else
                 {
@@ -128,17 +128,17 @@ namespace JaldaNix
             {
                 // Only the text before the first '.' of the login token is sent. For example,
                 // "aaa.bbb.ccc" sends "aaa".
-                string bodymsg = "RESOURCE-LOGIN-TOKEN-REQ|" + clientcode + "|" + resourcelogintoken.Split(".")[0].ToString() + "|" + resourceencryptedrequest + "|";
+                string bodymsg = "RESOURCE-LOGIN-TOKEN-REQ|" + clientcode + "|" + resourcelogintoken.Split(".")[0] + "|" + resourceencryptedrequest + "|";
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", bodymsg);
-                String zipjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
-                string response = HEClient.GetSharedKeyForClientApp(zipjwt).ConfigureAwait(false).GetAwaiter().GetResult();
+                String requestjwt = CreateEncryptedJWTTokenUsingSharedKey("auth.zaldador.example", 2, kgt, authsharedkey);
+                string response = HEClient.GetSharedKeyForClientApp(requestjwt).ConfigureAwait(false).GetAwaiter().GetResult();
 
                 string output = ValidateTokenUsingSharedKey(response, authsharedkey);
                 if (output.Contains("RESOURCE-LOGIN-TOKEN") && output.Contains("auth.zaldador.example"))
                 {
                     var values = JsonConvert.DeserializeObject<dynamic>(output);
-                    return (string)(values["BODY"].ToString());
+                    return values["BODY"].ToString();
                 }
                 else
                 {

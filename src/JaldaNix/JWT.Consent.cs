@@ -22,26 +22,26 @@ namespace JaldaNix
 	{
 		public string RetrieveConsentQRCodeFromTokenAuthzServer(string destination, string scopes)
 		{
-			string kgtparams = ValidateTokenUsingSharedKey(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+			string sessionpayload = ValidateTokenUsingSharedKey(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 			bool badjson = false;
-			dynamic kgtobj = null;
-			string clientloginparams = "";
-			string token_server_url = "";
-			string token_server_sharedkey = "";
+			dynamic sessiondata = null;
+			string logintoken = "";
+			string tokenserver = "";
+			string tokenserversharedkey = "";
 			string uak = "";
 			try
 			{
-				// Malformed parameters or a missing key set badjson, and the method returns ""
+				// A malformed session payload or a missing key set badjson, and the method returns ""
 				// without contacting the server.
-				kgtobj = JsonConvert.DeserializeObject<dynamic>(kgtparams);
-				clientloginparams = GetLoginTokenFromJWT(sessiontoken);
-				token_server_url = kgtobj["tokenserver"];
-				token_server_sharedkey = kgtobj["tokenserversharedkey"];
-				uak = kgtobj["uak"];
+				sessiondata = JsonConvert.DeserializeObject<dynamic>(sessionpayload);
+				logintoken = GetLoginTokenFromJWT(sessiontoken);
+				tokenserver = sessiondata["tokenserver"];
+				tokenserversharedkey = sessiondata["tokenserversharedkey"];
+				uak = sessiondata["uak"];
 			}
 			catch
 			{
-				kgtobj = null;
+				sessiondata = null;
 				badjson = true;
 			}
 
@@ -49,33 +49,33 @@ namespace JaldaNix
 			{
 				// The claim is a '|'-joined string of a fixed label, the user email and the
 				// requested scopes.
-				string clientlogintokenstring = "Authenticated User Claim" + "|" + kgtobj["useremail"] + "|" + scopes;
-				string encryptedclaim = HEClient.EncryptMessageUsingUAK(token_server_url, clientlogintokenstring, uak, token_server_sharedkey);
+				string claim = "Authenticated User Claim" + "|" + sessiondata["useremail"] + "|" + scopes;
+				string encryptedclaim = HEClient.EncryptMessageUsingUAK(tokenserver, claim, uak, tokenserversharedkey);
 				if (encryptedclaim != "")
 				{
 					ClearAllPayloadItems();
 					AddPayloadItem("ClientID", clientid);
-					AddPayloadItem("User", kgtobj["useremail"]);
+					AddPayloadItem("User", sessiondata["useremail"]);
 					AddPayloadItem("EncryptedClaim",encryptedclaim);
 					AddPayloadItem("Request","fetch-consent-qrcode");
 					AddPayloadItem("Destination", destination);
-					string parameters = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(token_server_url, 2, GetKGTFromJWT(sessiontoken), token_server_sharedkey, clientid, Get512Hash(clientloginparams));
-					string resultString = "";
+					string requestjwt = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(logintoken));
+					string reply = "";
 					// Up to two attempts: an empty reply counts as failure and is followed by a
 					// 3-second pause, so two empty replies add about 6 seconds before giving up.
-					for (int i = 0; resultString == "" && i < 2; i++) {
-						resultString = PerformHttpWebRequest("",tokenserverurl + "/api/fetch-client-consent-qrcode", parameters, "").ConfigureAwait(false).GetAwaiter().GetResult();
-						if (resultString == "") {
+					for (int i = 0; reply == "" && i < 2; i++) {
+						reply = PerformHttpWebRequest("",tokenserverurl + "/api/fetch-client-consent-qrcode", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+						if (reply == "") {
 							Thread.Sleep(3000);
 						}
 					}
 					try {
-						dynamic content_response = JsonConvert.DeserializeObject<dynamic>(ValidateTokenUsingSharedKey(resultString,token_server_sharedkey));
+						dynamic replydata = JsonConvert.DeserializeObject<dynamic>(ValidateTokenUsingSharedKey(reply,tokenserversharedkey));
 						// Only a body with the consent marker is returned whole, for the
 						// FetchXxxFromConsentToken methods to split. Any other body, a token that
 						// fails validation or a parse error gives "".
-						if (content_response["BODY"].ToString().Contains("Consent-QR-Code|")) {
-							return content_response["BODY"].ToString();
+						if (replydata["BODY"].ToString().Contains("Consent-QR-Code|")) {
+							return replydata["BODY"].ToString();
 						}
 						return "";
 					}
@@ -99,7 +99,7 @@ namespace JaldaNix
 					// Expected layout is Consent-QR-Code|qrcode|responsecode|destination|scopes,
 					// and index 1 is the QR code. A token with too few fields, or a null token,
 					// throws and is caught as "".
-					return token.ToString().Split("|")[1];
+					return token.Split("|")[1];
 				}
 				return "";
 			}
@@ -115,7 +115,7 @@ namespace JaldaNix
 				if (token.StartsWith("Consent-QR-Code|"))
 				{
 					// Index 2 of the layout holds the response code.
-					return token.ToString().Split("|")[2];
+					return token.Split("|")[2];
 				}
 				return "";
 			}
@@ -131,7 +131,7 @@ namespace JaldaNix
 				if (token.StartsWith("Consent-QR-Code|"))
 				{
 					// Index 3 of the layout holds the destination.
-					return token.ToString().Split("|")[3];
+					return token.Split("|")[3];
 				}
 				return "";
 			}
@@ -147,7 +147,7 @@ namespace JaldaNix
 				if (token.StartsWith("Consent-QR-Code|"))
 				{
 					// Index 4 of the layout holds the approved scopes.
-					return token.ToString().Split("|")[4];
+					return token.Split("|")[4];
 				}
 				return "";
 			}

@@ -16,9 +16,9 @@ namespace JaldaNix
     {
         private string FetchDynamicUSERIDFromAuthzServer()
         {
-              string result = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+              string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
             dynamic payload = null;
-            bool retry = false;
+            bool haserror = false;
             string logintoken = "";
             string tokenserver = "";
             string sharedkey = "";
@@ -26,7 +26,7 @@ namespace JaldaNix
 
             try
             {
-                payload = JsonConvert.DeserializeObject(result);
+                payload = JsonConvert.DeserializeObject(sessionpayload);
                 logintoken = GetLoginTokenFromJWT(sessiontoken);
                 tokenserver = payload["tokenserver"];
                 sharedkey = payload["tokenserversharedkey"];
@@ -35,23 +35,23 @@ namespace JaldaNix
             catch
             {
                 payload = null;
-                retry = true;
+                haserror = true;
             }
 
          
 
-            if (retry != true)
+            if (haserror != true)
             {
-                string useremail = "Authenticated User Claim|" + payload["useremail"];
+                string claim = "Authenticated User Claim|" + payload["useremail"];
 
-                var encryptid = HEClient.EncryptMessageUsingUAK(tokenserver, useremail, uak, sharedkey);
+                var encryptedclaim = HEClient.EncryptMessageUsingUAK(tokenserver, claim, uak, sharedkey);
 
-                if (encryptid != "")
+                if (encryptedclaim != "")
                 {
                     ClearAllPayloadItems();
                     AddPayloadItem("ClientID", clientid);
                     AddPayloadItem("User", payload["useremail"]);
-                    AddPayloadItem("EncryptedClaim", encryptid);
+                    AddPayloadItem("EncryptedClaim", encryptedclaim);
                     AddPayloadItem("Request", "fetch-masked-id");
                     AddPayloadItem("ProtectionHash", protectionhash);
                     AddPayloadItem("ClientScope", FetchClientScope());

@@ -9,54 +9,54 @@ public partial class JWT
 {
 
 	async Task<string> FetchDynamicUSERIDFromAuthzServer2() {
-	string accesstoken = ValidateTokenInternal(sessiontoken,GetUserAuthSharedkeyFromJWT (sessiontoken));
+	string sessionpayload = ValidateTokenInternal(sessiontoken,GetUserAuthSharedkeyFromJWT (sessiontoken));
 	bool tokeninvalid = false;
-	dynamic jwttokendata = null;
-	string loginjwt = "";
-	string tokenservereurl = "";
+	dynamic sessiondata = null;
+	string logintoken = "";
+	string tokenserver = "";
 	string tokenserversharedkey = "";
 	string uak = "";
 							try {
 					// An unparsable token or a missing field marks the session invalid instead of
 					// throwing.
-					jwttokendata=  JsonConvert.DeserializeObject(accesstoken);
-					loginjwt = GetLoginTokenFromJWT(sessiontoken);
-					tokenservereurl = jwttokendata["tokenserver"];
-					tokenserversharedkey = jwttokendata["tokenserversharedkey"];
-					uak = jwttokendata["uak"];
+					sessiondata=  JsonConvert.DeserializeObject(sessionpayload);
+					logintoken = GetLoginTokenFromJWT(sessiontoken);
+					tokenserver = sessiondata["tokenserver"];
+					tokenserversharedkey = sessiondata["tokenserversharedkey"];
+					uak = sessiondata["uak"];
 								} catch {
-									jwttokendata = null;
+									sessiondata = null;
 									tokeninvalid = true;
 								}
 				if (!tokeninvalid) {	
 					 // captchacode must hold at least five '|'-separated fields, since indexes 0,
 					 // 3 and 4 are read. Fewer fields throw here, outside any catch.
-					 string dataToEncrypt="Authenticated User Claim|"+jwttokendata["useremail"]+"|"+captchacode.Split("|")[0]+"|"+secretcode+"|"+captchacode.Split("|")[3]+"|"+captchacode.Split("|")[4]+"|"+codeverifier;
-					string encryptedJWTToken = HEClient.EncryptMessageUsingUAK(tokenservereurl, dataToEncrypt, uak, tokenserversharedkey);
-					if (encryptedJWTToken !="") {
+					 string dataToEncrypt="Authenticated User Claim|"+sessiondata["useremail"]+"|"+captchacode.Split("|")[0]+"|"+secretcode+"|"+captchacode.Split("|")[3]+"|"+captchacode.Split("|")[4]+"|"+codeverifier;
+					string encryptedclaim = HEClient.EncryptMessageUsingUAK(tokenserver, dataToEncrypt, uak, tokenserversharedkey);
+					if (encryptedclaim !="") {
 
 			// Earlier items are cleared so the payload carries only these fields.
 			ClearAllPayloadItems();
 			AddPayloadItem ("ClientID", clientid);
-			AddPayloadItem ("User", jwttokendata["useremail"]);
-			AddPayloadItem ("EncryptedClaim", encryptedJWTToken);
+			AddPayloadItem ("User", sessiondata["useremail"]);
+			AddPayloadItem ("EncryptedClaim", encryptedclaim);
 			AddPayloadItem ("Request", "fetch-masked-id");
 			AddPayloadItem ("ProtectionHash", protectionhash);
 			AddPayloadItem ("ClientScope", FetchClientScope());
 										
 															
-							  	string fetchaskrequest="";
+							  	string fetchmaskedidrequest="";
 								try {
-						    	   	fetchaskrequest = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenservereurl, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(loginjwt));	 
+						    	   	fetchmaskedidrequest = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(logintoken));	 
 						    	} catch { return "Error!! Problem during Encryption, Contact Support"; }
 						      
-						      string encryptedAccessTokenEntryPayloadIsEmpty = "";
+						      string reply = "";
 						      // At most two attempts. An empty reply counts as a failure, so the
 						      // loop stops at the first non-empty body. After two empty replies
 						      // the empty string goes on to validation below.
-						      for (int retry = 0; encryptedAccessTokenEntryPayloadIsEmpty == "" && retry < 2; retry++) {
-						      			 encryptedAccessTokenEntryPayloadIsEmpty = await PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-userid", fetchaskrequest, "").ConfigureAwait(false);
-										if (encryptedAccessTokenEntryPayloadIsEmpty == "")
+						      for (int retry = 0; reply == "" && retry < 2; retry++) {
+						      			 reply = await PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-userid", fetchmaskedidrequest, "").ConfigureAwait(false);
+										if (reply == "")
 											Thread.Sleep(3000);
 									}
 					try {
@@ -64,8 +64,8 @@ public partial class JWT
 					 		// Any failure here, such as an empty reply, a failed validation or a
 					 		// missing BODY, returns an empty string rather than one of the error
 					 		// messages.
-					 		jwttokendata=  JsonConvert.DeserializeObject(ValidateTokenUsingSharedKey(encryptedAccessTokenEntryPayloadIsEmpty, tokenserversharedkey));
-							return jwttokendata["BODY"].ToString();
+					 		sessiondata=  JsonConvert.DeserializeObject(ValidateTokenUsingSharedKey(reply, tokenserversharedkey));
+							return sessiondata["BODY"].ToString();
 						} catch {
 						
 							return "";
@@ -92,7 +92,7 @@ public partial class JWT
   	  	// Reply layout is DESTINATION-ACCESS-TOKEN|clientaddress|tokenstring. Null input or a
   	  	// missing field yields "".
   	  	if (accesstokenresponse.StartsWith("DESTINATION-ACCESS-TOKEN|")) {
-  	  	return accesstokenresponse.ToString().Split("|")[1];
+  	  	return accesstokenresponse.Split("|")[1];
   	  	
   	  	
   	  	}
@@ -109,7 +109,7 @@ public partial class JWT
   	
   	  	// Field 2 is the token, so "DESTINATION-ACCESS-TOKEN|a|t" gives "t".
   	  	if (accesstokenresponse.StartsWith("DESTINATION-ACCESS-TOKEN|")) {
-  	  	return accesstokenresponse.ToString().Split("|")[2];
+  	  	return accesstokenresponse.Split("|")[2];
   	  	
   	  	
   	  	}

@@ -32,19 +32,17 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenUsingSharedKey(jwttoken, GetUserAuthSharedkeyFromJWT(jwttoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                string clientserverurl = o.tokenserver;
-                string clientserversharedkey = o.tokenserversharedkey;
-                userauthsharedkey = o.uak;
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
 
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -67,37 +65,37 @@ namespace JaldaNix
         /// <returns></returns>
         public string EncryptTextMessageToDestination(string plaintextmessage, string destination)
         {
-            string cla = ""; // certified lock & key
-            if (!destinationkeys.TryGetValue(destination, out cla))
+            string destinationask = "";
+            if (!destinationkeys.TryGetValue(destination, out destinationask))
             {
-                cla = RetrieveASKFromTokenAuthzServer(destination);
+                destinationask = RetrieveASKFromTokenAuthzServer(destination);
             }
 
-            if (cla.Contains("Error") || cla == "")
+            if (destinationask.Contains("Error") || destinationask == "")
             {
-                return cla;
+                return destinationask;
             }
 
-            destinationkeys.TryAdd(destination, cla);
-            return EncryptRAWString(plaintextmessage, destination, cla);
+            destinationkeys.TryAdd(destination, destinationask);
+            return EncryptRAWString(plaintextmessage, destination, destinationask);
         }
 
         public async Task<string> EncryptTextMessageToDestination2(string plaintextmessage, string destination)
         {
-            string cla = ""; // certified lock & key
-            if (!destinationkeys.TryGetValue(destination, out cla))
+            string destinationask = "";
+            if (!destinationkeys.TryGetValue(destination, out destinationask))
             {
-                cla = await RetrieveASKFromTokenAuthzServer2(destination);
+                destinationask = await RetrieveASKFromTokenAuthzServer2(destination);
             }
 
 
-            if (cla.Contains("Error") || cla == "")
+            if (destinationask.Contains("Error") || destinationask == "")
             {
-                return cla;
+                return destinationask;
             }
 
-            destinationkeys.TryAdd(destination, cla);
-            return EncryptRAWString(plaintextmessage, destination, cla);
+            destinationkeys.TryAdd(destination, destinationask);
+            return EncryptRAWString(plaintextmessage, destination, destinationask);
         }
 
 
@@ -111,75 +109,75 @@ namespace JaldaNix
             string sourceid = FetchEncryptedUserIDFromMessage(encryptedtext);
 
 
-            string serversharedkey = "";
-            if (!destinationkeys.TryGetValue(sourceid, out serversharedkey))
+            string sourceask = "";
+            if (!destinationkeys.TryGetValue(sourceid, out sourceask))
             {
-                serversharedkey = RetrieveASKFromTokenAuthzServer(sourceid);
+                sourceask = RetrieveASKFromTokenAuthzServer(sourceid);
             }
 
 
-            if (serversharedkey.Contains("Error") || serversharedkey == "")
+            if (sourceask.Contains("Error") || sourceask == "")
             {
-                return serversharedkey;
+                return sourceask;
             }
 
-            destinationkeys.TryAdd(sourceid, serversharedkey);
-            return DecryptRAWString(encryptedtext, serversharedkey);
+            destinationkeys.TryAdd(sourceid, sourceask);
+            return DecryptRAWString(encryptedtext, sourceask);
         }
 
         public async Task<string> DecryptTextMessage2(string encryptedtext)
         {
             string sourceid = FetchEncryptedUserIDFromMessage(encryptedtext);
 
-            string serversharedkey = "";
-            if (!destinationkeys.TryGetValue(sourceid, out serversharedkey))
+            string sourceask = "";
+            if (!destinationkeys.TryGetValue(sourceid, out sourceask))
             {
-                serversharedkey = await RetrieveASKFromTokenAuthzServer2(sourceid);
+                sourceask = await RetrieveASKFromTokenAuthzServer2(sourceid);
             }
 
 
-            if (serversharedkey.Contains("Error") || serversharedkey == "")
+            if (sourceask.Contains("Error") || sourceask == "")
             {
-                return serversharedkey;
+                return sourceask;
             }
 
-            destinationkeys.TryAdd(sourceid, serversharedkey);
-            return DecryptRAWString(encryptedtext, serversharedkey);
+            destinationkeys.TryAdd(sourceid, sourceask);
+            return DecryptRAWString(encryptedtext, sourceask);
         }
 
         public string EncryptTextMessageToDestinationV2(string plaintextmessage, string destination)
         {
-            string cla = ""; // certified lock & key
-            if (!destinationkeys.TryGetValue(destination, out cla))
+            string destinationask = "";
+            if (!destinationkeys.TryGetValue(destination, out destinationask))
             {
-                cla = RetrieveASKFromTokenAuthzServer(destination);
+                destinationask = RetrieveASKFromTokenAuthzServer(destination);
             }
 
-            if (cla.Contains("Error") || cla == "")
+            if (destinationask.Contains("Error") || destinationask == "")
             {
-                return cla;
+                return destinationask;
             }
 
-            destinationkeys.TryAdd(destination, cla);
-            return EncryptRAWStringV2(plaintextmessage, destination, cla);
+            destinationkeys.TryAdd(destination, destinationask);
+            return EncryptRAWStringV2(plaintextmessage, destination, destinationask);
         }
 
         public async Task<string> EncryptTextMessageToDestination2V2(string plaintextmessage, string destination)
         {
-            string cla = ""; // certified lock & key
-            if (!destinationkeys.TryGetValue(destination, out cla))
+            string destinationask = "";
+            if (!destinationkeys.TryGetValue(destination, out destinationask))
             {
-                cla = await RetrieveASKFromTokenAuthzServer2(destination);
+                destinationask = await RetrieveASKFromTokenAuthzServer2(destination);
             }
 
 
-            if (cla.Contains("Error") || cla == "")
+            if (destinationask.Contains("Error") || destinationask == "")
             {
-                return cla;
+                return destinationask;
             }
 
-            destinationkeys.TryAdd(destination, cla);
-            return EncryptRAWStringV2(plaintextmessage, destination, cla);
+            destinationkeys.TryAdd(destination, destinationask);
+            return EncryptRAWStringV2(plaintextmessage, destination, destinationask);
         }
 
 
@@ -193,78 +191,78 @@ namespace JaldaNix
             string sourceid = FetchEncryptedUserIDFromMessage(encryptedtext);
 
 
-            string serversharedkey = "";
-            if (!destinationkeys.TryGetValue(sourceid, out serversharedkey))
+            string sourceask = "";
+            if (!destinationkeys.TryGetValue(sourceid, out sourceask))
             {
-                serversharedkey = RetrieveASKFromTokenAuthzServer(sourceid);
+                sourceask = RetrieveASKFromTokenAuthzServer(sourceid);
             }
 
 
-            if (serversharedkey.Contains("Error") || serversharedkey == "")
+            if (sourceask.Contains("Error") || sourceask == "")
             {
-                return serversharedkey;
+                return sourceask;
             }
 
-            destinationkeys.TryAdd(sourceid, serversharedkey);
-            return DecryptRAWStringV2(encryptedtext, serversharedkey);
+            destinationkeys.TryAdd(sourceid, sourceask);
+            return DecryptRAWStringV2(encryptedtext, sourceask);
         }
 
         public async Task<string> DecryptTextMessage2V2(string encryptedtext)
         {
             string sourceid = FetchEncryptedUserIDFromMessage(encryptedtext);
 
-            string serversharedkey = "";
-            if (!destinationkeys.TryGetValue(sourceid, out serversharedkey))
+            string sourceask = "";
+            if (!destinationkeys.TryGetValue(sourceid, out sourceask))
             {
-                serversharedkey = await RetrieveASKFromTokenAuthzServer2(sourceid);
+                sourceask = await RetrieveASKFromTokenAuthzServer2(sourceid);
             }
 
 
-            if (serversharedkey.Contains("Error") || serversharedkey == "")
+            if (sourceask.Contains("Error") || sourceask == "")
             {
-                return serversharedkey;
+                return sourceask;
             }
 
-            destinationkeys.TryAdd(sourceid, serversharedkey);
-            return DecryptRAWStringV2(encryptedtext, serversharedkey);
+            destinationkeys.TryAdd(sourceid, sourceask);
+            return DecryptRAWStringV2(encryptedtext, sourceask);
         }
 
 
 
         public byte[] EncryptBinaryDataToDestination(byte[] bytemessage, string destination)
         {
-            string cla = ""; // certified lock & key
-            if (!destinationkeys.TryGetValue(destination, out cla))
+            string destinationask = "";
+            if (!destinationkeys.TryGetValue(destination, out destinationask))
             {
-                cla = RetrieveASKFromTokenAuthzServer(destination);
+                destinationask = RetrieveASKFromTokenAuthzServer(destination);
             }
 
-            if (cla.Contains("Error") || cla == "")
+            if (destinationask.Contains("Error") || destinationask == "")
             {
                 return Array.Empty<Byte>();
             }
 
-            destinationkeys.TryAdd(destination, cla);
-            return EncryptRAWData(bytemessage, destination, cla);
+            destinationkeys.TryAdd(destination, destinationask);
+            return EncryptRAWData(bytemessage, destination, destinationask);
         }
 
 
         public byte[] DecryptBinaryDataFromDestination(byte[] encryptedmessage, string destination)
         {
-            string cla = ""; // certified lock & key
-            if (!destinationkeys.TryGetValue(destination, out cla))
+            string destinationask = "";
+            if (!destinationkeys.TryGetValue(destination, out destinationask))
             {
-                cla = RetrieveASKFromTokenAuthzServer(destination);
+                destinationask = RetrieveASKFromTokenAuthzServer(destination);
             }
 
-            if (cla.Contains("Error") || cla == "")
+            if (destinationask.Contains("Error") || destinationask == "")
             {
                 return Array.Empty<Byte>();
             }
 
-            destinationkeys.TryAdd(destination, cla);
+            destinationkeys.TryAdd(destination, destinationask);
 
-            return DecryptRAWData(encryptedmessage, cla);
+            return DecryptRAWData(encryptedmessage, destinationask);
         }
 
         public void ClearDestinationKey(string destination)
@@ -284,9 +282,9 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
-            string hashresponse = "";
+            string loggedinuser = "";
 
             if (dynamicuserid == "")
             {
@@ -295,14 +293,14 @@ namespace JaldaNix
 
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
 
-                userauthsharedkey = o.uak;
-                hashresponse = FetchLoggedInUser();
+                userauthsharedkey = sessiondata.uak;
+                loggedinuser = FetchLoggedInUser();
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -311,11 +309,11 @@ namespace JaldaNix
             {
                 if (codeverifier != "")
                 {
-                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAK(hashresponse, destination, FetchClientScope() + "!" + protectionhash + " [" + codeverifier + "] :" + plaintextmessage, userauthsharedkey, destinationask);
+                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAK(loggedinuser, destination, FetchClientScope() + "!" + protectionhash + " [" + codeverifier + "] :" + plaintextmessage, userauthsharedkey, destinationask);
                 }
                 else
                 {
-                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAK(hashresponse, destination, FetchClientScope() + "!" + protectionhash + " [] :" + plaintextmessage, userauthsharedkey, destinationask);
+                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAK(loggedinuser, destination, FetchClientScope() + "!" + protectionhash + " [] :" + plaintextmessage, userauthsharedkey, destinationask);
 
                 }
             }
@@ -336,16 +334,16 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -377,10 +375,8 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
-            string hashresponse = "";
-
             if (dynamicuserid == "")
             {
                 return Array.Empty<Byte>();
@@ -388,13 +384,12 @@ namespace JaldaNix
 
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
-                hashresponse = FetchLoggedInUser();
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -405,7 +400,7 @@ namespace JaldaNix
             }
             else
             {
-                return Array.Empty<Byte>(); ;
+                return Array.Empty<Byte>();
             }
         }
 
@@ -415,16 +410,16 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -462,9 +457,9 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
-            string hashresponse = "";
+            string loggedinuser = "";
 
             if (dynamicuserid == "")
             {
@@ -473,13 +468,13 @@ namespace JaldaNix
 
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
-                hashresponse = FetchLoggedInUser();
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
+                loggedinuser = FetchLoggedInUser();
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -488,11 +483,11 @@ namespace JaldaNix
             {
                 if (codeverifier != "")
                 {
-                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAKV2(hashresponse, destination, FetchClientScope() + "!" + protectionhash + " [" + codeverifier + "] :" + plaintextmessage, userauthsharedkey, destinationask);
+                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAKV2(loggedinuser, destination, FetchClientScope() + "!" + protectionhash + " [" + codeverifier + "] :" + plaintextmessage, userauthsharedkey, destinationask);
                 }
                 else
                 {
-                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAKV2(hashresponse, destination, FetchClientScope() + "!" + protectionhash + " [] :" + plaintextmessage, userauthsharedkey, destinationask);
+                    return dynamicuserid + "|" + HEClient.EncryptUserMessageUsingUAKV2(loggedinuser, destination, FetchClientScope() + "!" + protectionhash + " [] :" + plaintextmessage, userauthsharedkey, destinationask);
 
                 }
             }
@@ -513,16 +508,16 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -554,10 +549,8 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
-            string hashresponse = "";
-
             if (dynamicuserid == "")
             {
                 return Array.Empty<Byte>();
@@ -565,13 +558,12 @@ namespace JaldaNix
 
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
-                hashresponse = FetchLoggedInUser();
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 
@@ -582,7 +574,7 @@ namespace JaldaNix
             }
             else
             {
-                return Array.Empty<Byte>(); ;
+                return Array.Empty<Byte>();
             }
         }
 
@@ -592,16 +584,16 @@ namespace JaldaNix
             var validatedresponse = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
 
             bool error = false;
-            dynamic o = null;
+            dynamic sessiondata = null;
             string userauthsharedkey = "";
             try
             {
-                o = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
-                userauthsharedkey = o.uak;
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(validatedresponse);
+                userauthsharedkey = sessiondata.uak;
             }
             catch
             {
-                o = null;
+                sessiondata = null;
                 error = true;
             }
 

@@ -15,29 +15,28 @@ namespace JaldaNix
         {
             // This call runs outside the try block, so an exception here reaches the caller
             // instead of producing the failure string.
-            string decryptedjwttoken = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+            string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
             bool haserror = false;
-            dynamic parsedjsonobj = null;
-            string skey = "";
-            string authsharingtoken = "";
+            dynamic sessiondata = null;
+            string selfsharedkey = "";
+            string loggedinuser = "";
             try
             {
-                parsedjsonobj = JsonConvert.DeserializeObject<dynamic>(decryptedjwttoken);
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(sessionpayload);
                 // A missing or malformed "selfsharedkey", or a failure in FetchLoggedInUser, is
                 // reported only through the returned text below.
-                skey = parsedjsonobj["selfsharedkey"];
-                authsharingtoken = FetchLoggedInUser();
+                selfsharedkey = sessiondata["selfsharedkey"];
+                loggedinuser = FetchLoggedInUser();
             }
             catch
             {
-                parsedjsonobj = null;
-                skey = "";
+                sessiondata = null;
+                selfsharedkey = "";
                 haserror = true;
             }
             if (haserror == false)
             {
-                string protectedmessage = InternalHEClient.EncryptMessageUsingSharedKey(authsharingtoken, message, skey);
-                return protectedmessage;
+                return InternalHEClient.EncryptMessageUsingSharedKey(loggedinuser, message, selfsharedkey);
             }
             else
             {
@@ -49,25 +48,24 @@ namespace JaldaNix
 
         public string DechipherMessage(string message)
         {
-            string decryptedjwttoken = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+            string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
             bool haserror = false;
-            dynamic parsedjsonobj = null;
-            string skey = "";
+            dynamic sessiondata = null;
+            string selfsharedkey = "";
             try
             {
-                parsedjsonobj = JsonConvert.DeserializeObject<dynamic>(decryptedjwttoken);
-                skey = parsedjsonobj["selfsharedkey"];
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(sessionpayload);
+                selfsharedkey = sessiondata["selfsharedkey"];
             }
             catch
             {
-                parsedjsonobj = null;
-                skey = "";
+                sessiondata = null;
+                selfsharedkey = "";
                 haserror = true;
             }
             if (haserror == false)
             {
-                string chipheredmessage = InternalHEClient.DecryptMessageUsingSharedKey(message, skey);
-                return chipheredmessage;
+                return InternalHEClient.DecryptMessageUsingSharedKey(message, selfsharedkey);
             }
             else
             {
@@ -107,54 +105,54 @@ namespace JaldaNix
             // The destination user ID is taken from the message before the session token is
             // validated.
             string useridfrommessage = FetchEncryptedUserIDFromMessage(encryptedtext);
-            string decryptedjwttoken = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+            string sessionpayload = ValidateTokenInternal(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
             bool haserror = false;
-            dynamic parsedjsonobj = null;
+            dynamic sessiondata = null;
             string logintoken = "";
-            string gurl = "";
-            string gskey = "";
-            string ukey = "";
+            string tokenserver = "";
+            string tokenserversharedkey = "";
+            string uak = "";
             try
             {
-                parsedjsonobj = JsonConvert.DeserializeObject<dynamic>(decryptedjwttoken);
+                sessiondata = JsonConvert.DeserializeObject<dynamic>(sessionpayload);
                 logintoken = GetLoginTokenFromJWT(sessiontoken);
-                gurl = parsedjsonobj["tokenserver"];
-                gskey = parsedjsonobj["tokenserversharedkey"];
-                ukey = parsedjsonobj["uak"];
+                tokenserver = sessiondata["tokenserver"];
+                tokenserversharedkey = sessiondata["tokenserversharedkey"];
+                uak = sessiondata["uak"];
             }
             catch
             {
-                parsedjsonobj = null;
+                sessiondata = null;
                 haserror = true;
             }
             if (haserror == false)
             {
                 // The claim is pipe-delimited as label|email|login token. A pipe inside the email
                 // would shift the fields for whoever splits it.
-                string userinfo = "Authenticated User Claim" + "|" + parsedjsonobj["useremail"] + "|" + logintoken;
-                string tainfo = HEClient.EncryptMessageUsingUAK(gurl, userinfo, ukey, gskey);
+                string claim = "Authenticated User Claim" + "|" + sessiondata["useremail"] + "|" + logintoken;
+                string encryptedclaim = HEClient.EncryptMessageUsingUAK(tokenserver, claim, uak, tokenserversharedkey);
                 // An empty result from the encryption step means no claim could be built, so no
                 // request is sent.
-                if (tainfo != "")
+                if (encryptedclaim != "")
                 {
                     // The payload is shared state, so it is cleared first. Otherwise items left
                     // over from an earlier request would be carried into this token.
                     ClearAllPayloadItems();
                     AddPayloadItem("ClientID", clientid);
-                    AddPayloadItem("User", parsedjsonobj["useremail"]);
-                    AddPayloadItem("EncryptedClaim", tainfo);
+                    AddPayloadItem("User", sessiondata["useremail"]);
+                    AddPayloadItem("EncryptedClaim", encryptedclaim);
                     AddPayloadItem("Request", "fetch-consent-qrcode");
                     AddPayloadItem("Destination", useridfrommessage);
                     AddPayloadItem("ProtectionHash", protectionhash);
                     AddPayloadItem("ClientScope", FetchClientScope());
-                    string initialtoken = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(gurl, 2, GetKGTFromJWT(sessiontoken), gskey, clientid, Get512Hash(logintoken));
+                    string requestjwt = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(logintoken));
                     string returnedtoken = "";
                     // At most two attempts are made, and the loop stops at the first non-empty
                     // reply. A 3-second pause follows every empty reply, including the second, so
                     // a total failure costs about 6 seconds before parsing starts.
                     for (int i = 0; (returnedtoken == "" && i < 2); i++)
                     {
-                        returnedtoken = PerformHttpWebRequest("", tokenserverurl + "/api/userinfo", initialtoken, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                        returnedtoken = PerformHttpWebRequest("", tokenserverurl + "/api/userinfo", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
                         if (returnedtoken == "")
                         {
                             System.Threading.Thread.Sleep(3000);
@@ -162,13 +160,13 @@ namespace JaldaNix
                     }
                     try
                     {
-                        parsedjsonobj = JsonConvert.DeserializeObject<dynamic>(ValidateTokenUsingSharedKey(returnedtoken, gskey));
+                        sessiondata = JsonConvert.DeserializeObject<dynamic>(ValidateTokenUsingSharedKey(returnedtoken, tokenserversharedkey));
                         // Only a body containing "USERINFO|" counts as a valid answer. An empty
                         // reply, a token that fails validation, or any other body all give an
                         // empty string.
-                        if ((parsedjsonobj["BODY"]).ToString().Contains("USERINFO" + "|"))
+                        if (sessiondata["BODY"].ToString().Contains("USERINFO" + "|"))
                         {
-                            return "" + (parsedjsonobj["BODY"]).ToString();
+                            return sessiondata["BODY"].ToString();
                         }
                         else
                         {

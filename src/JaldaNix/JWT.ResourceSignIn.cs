@@ -20,30 +20,30 @@ namespace JaldaNix
                 // HEXA8_LOGINTOKEN or HEXA8_SECRET throws here and the method returns "".
                 string logintoken = System.Environment.GetEnvironmentVariable("HEXA8_LOGINTOKEN").ToString().Trim();
                 string secret = System.Environment.GetEnvironmentVariable("HEXA8_SECRET").ToString().Trim();
-                string azelements = BuildResourceClientLoginTokenReqToZaldaDor(clientid, tokenserverurl, secret);
+                string logintokenrequest = BuildResourceClientLoginTokenReqToZaldaDor(clientid, tokenserverurl, secret);
                 secret = "";
                 // The token server's own address comes back from /api/resourceinfo and is used
                 // both as the JWT target and, later, as a value the response must contain; an
                 // empty reply ends the call with "".
-                string tkaccessurl = PerformHttpGetRequest("", tokenserverurl + "/api/resourceinfo", "", "").ConfigureAwait(false).GetAwaiter().GetResult();
-                if (tkaccessurl.Length > 0)
+                string tokenserverresource = PerformHttpGetRequest("", tokenserverurl + "/api/resourceinfo", "", "").ConfigureAwait(false).GetAwaiter().GetResult();
+                if (tokenserverresource.Length > 0)
                 {
                     // Only the part of the login token before the first dot goes into the body, so
                     // with a JWT-shaped value "aaa.bbb.ccc" the request carries "aaa".
-                    string body = "RESOURCE-LOGIN-TOKEN-REQ" + "|" + clientid + "|" +  logintoken.Split(".")[0].ToString() + "|" + azelements;
+                    string body = "RESOURCE-LOGIN-TOKEN-REQ" + "|" + clientid + "|" +  logintoken.Split(".")[0] + "|" + logintokenrequest;
                     // The payload list is shared state on this instance, so it is cleared before
                     // BODY is added or items from an earlier request would be encrypted too.
                     ClearAllPayloadItems();
                     AddPayloadItem("BODY", body);
-                    string unvalidatedclientlogintokenrequest = CreateEncryptedJWTTokenDirect(tkaccessurl.ToString().Trim(), 2);
-                    string encryptedclientlogintokenrequest = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-resourcetoken", unvalidatedclientlogintokenrequest, "").ConfigureAwait(false).GetAwaiter().GetResult();
-                    string clientlogintokenresponse = ValidateTokenDirect(encryptedclientlogintokenrequest);
+                    string requestjwt = CreateEncryptedJWTTokenDirect(tokenserverresource.Trim(), 2);
+                    string encryptedreply = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-resourcetoken", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                    string clientlogintokenresponse = ValidateTokenDirect(encryptedreply);
                     if (clientlogintokenresponse.Contains("RESOURCE-LOGIN-TOKEN-RESPONSE"))
                     {
                         // The response is only accepted when it echoes the address fetched
                         // earlier, which ties it to this request rather than to any other
                         // resource-login response.
-                        if (clientlogintokenresponse.Contains(tkaccessurl.ToString().Trim()))
+                        if (clientlogintokenresponse.Contains(tokenserverresource.Trim()))
                         {
                             object jsonObject = null;
                             try
@@ -52,7 +52,7 @@ namespace JaldaNix
                                 // BODY is pipe-delimited and the token is the second field; a
                                 // missing field throws IndexOutOfRange, which the catch turns into
                                 // "".
-                                return ((string)((dynamic)jsonObject)["BODY"].ToString().Split("|")[1]).Trim();
+                                return ((dynamic)jsonObject)["BODY"].ToString().Split("|")[1].Trim();
                             }
                             catch
                             {
@@ -102,7 +102,7 @@ namespace JaldaNix
                     try
                     {
                         jsonObject = JsonConvert.DeserializeObject(validresponse);
-                        clientlogincode = ((string)((dynamic)jsonObject)["BODY"].ToString().Split("|")[1]).Trim();
+                        clientlogincode = ((dynamic)jsonObject)["BODY"].ToString().Split("|")[1].Trim();
                         return clientlogincode + "|" + codeverifier + "|" + codechallenge;
                     }
                     catch
@@ -155,12 +155,12 @@ namespace JaldaNix
                 {
                     Console.WriteLine("Logging Enabled : Processing Request Phase 34");
                 }
-                string encrytext = CreateEncryptedJWTTokenDirect("auth.zaldador.com", 2);
+                string requestjwt = CreateEncryptedJWTTokenDirect("auth.zaldador.com", 2);
                 if (enableazlogging == true)
                 {
-                    Console.WriteLine("Logging Enabled : Processing Request Phase 35 " + encrytext);
+                    Console.WriteLine("Logging Enabled : Processing Request Phase 35 " + requestjwt);
                 }
-                return (encrytext);
+                return requestjwt;
             }
             catch (Exception e)
             {
@@ -199,13 +199,13 @@ namespace JaldaNix
                 {
                     Console.WriteLine("Logging Enabled : Processing Request Phase 34");
                 }
-                string encrytext = CreateEncryptedJWTTokenDirect("auth.zaldador.com", 2);
+                string requestjwt = CreateEncryptedJWTTokenDirect("auth.zaldador.com", 2);
 
                 if (enableazlogging == true)
                 {
-                    Console.WriteLine("Logging Enabled : Processing Request Phase 35 " + encrytext);
+                    Console.WriteLine("Logging Enabled : Processing Request Phase 35 " + requestjwt);
                 }
-                return (encrytext);
+                return requestjwt;
             }
             catch (Exception e)
             {
@@ -241,7 +241,7 @@ namespace JaldaNix
 
                 // In a browser or WebAssembly runtime the supplied password is discarded and a
                 // random one is sent instead, so the password rules below never apply there.
-                if (RuntimeInformation.OSDescription.ToString() == "Browser" || RuntimeInformation.OSDescription.ToString() == "browser-wasm")
+                if (RuntimeInformation.OSDescription == "Browser" || RuntimeInformation.OSDescription == "browser-wasm")
                 {
                     // Skip password validation and use a random password
                     Console.WriteLine("Logging Enabled : Warning :: Non-OS Environment, Ignoring Provided Password...");
@@ -300,13 +300,13 @@ namespace JaldaNix
                 {
                     Console.WriteLine("Logging Enabled : Processing Request Phase 34-1");
                 }
-                string encrytext = CreateEncryptedJWTTokenDirect("auth.zaldador.com", 2);
+                string requestjwt = CreateEncryptedJWTTokenDirect("auth.zaldador.com", 2);
 
                 if (enableazlogging == true)
                 {
-                    Console.WriteLine("Logging Enabled : Processing Request Phase 35-1 " + encrytext);
+                    Console.WriteLine("Logging Enabled : Processing Request Phase 35-1 " + requestjwt);
                 }
-                return (encrytext);
+                return requestjwt;
             }
             catch (Exception e)
             {
@@ -330,13 +330,12 @@ namespace JaldaNix
                 string body = "RESOURCE-MASKED-ID-REQ|" + clientcode + "|" + codeverifier + "|" + codechallenge + "|";
                 ClearAllPayloadItems();
                 AddPayloadItem("BODY", body);
-                string tkaccessurl = PerformHttpGetRequest("", tokenserverurl + "/api/resourceinfo", "", "").ConfigureAwait(false).GetAwaiter().GetResult();
-                if (tkaccessurl.Length > 0)
+                string tokenserverresource = PerformHttpGetRequest("", tokenserverurl + "/api/resourceinfo", "", "").ConfigureAwait(false).GetAwaiter().GetResult();
+                if (tokenserverresource.Length > 0)
                 {
                     // The request is encrypted for the address returned by the server rather than
                     // a fixed host, unlike the login-token builders above.
-                    string encrptedmessage = CreateEncryptedJWTTokenDirect(tkaccessurl.Trim(), 2);
-                    return encrptedmessage;
+                    return CreateEncryptedJWTTokenDirect(tokenserverresource.Trim(), 2);
                 }
                 else
                 {
