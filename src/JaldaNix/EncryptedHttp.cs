@@ -359,8 +359,7 @@ namespace JaldaNix
 
                         // The original content is replaced, so its content headers, such as
                         // Content-Type, are not carried over to the decrypted body.
-                        ByteArrayContent bc = new ByteArrayContent(msDecrypt.ToArray());
-                        response.Content = bc;
+                        response.Content = new ByteArrayContent(msDecrypt.ToArray());
                     }
                 }
             }

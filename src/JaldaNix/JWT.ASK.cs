@@ -59,22 +59,22 @@ namespace JaldaNix
                     AddPayloadItem("ClientScope", FetchClientScope());
                     string fetchaskrequest = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), tokenserversharedkey, clientid, Get512Hash(logintoken));
 
-                    string ret = "";
+                    string reply = "";
                     // At most two attempts, with a 3 second blocking sleep after each empty reply,
                     // so a dead server costs about 6 seconds.
-                    for (int retry = 0; ret == "" && retry < 2; retry++)
+                    for (int retry = 0; reply == "" && retry < 2; retry++)
                     {
-                        ret = await PerformHttpWebRequest("", tokenserverurl + "/api/fetch-asymmetric-shared-key", fetchaskrequest, "").ConfigureAwait(false);
-                        if (ret == "")
+                        reply = await PerformHttpWebRequest("", tokenserverurl + "/api/fetch-asymmetric-shared-key", fetchaskrequest, "").ConfigureAwait(false);
+                        if (reply == "")
                             System.Threading.Thread.Sleep(3000);
                     }
 
                     try
                     {
-                        string validatedretdata = ValidateTokenUsingSharedKey(ret, tokenserversharedkey);
+                        string validatedreply = ValidateTokenUsingSharedKey(reply, tokenserversharedkey);
                         string CodeVerifier = "";
                         string CodeChallenge = "";
-                        map = JsonConvert.DeserializeObject(validatedretdata);
+                        map = JsonConvert.DeserializeObject(validatedreply);
                         // BODY is pipe-delimited: index 2 challenge, 3 key, 4 destination session
                         // version, 5 verifier; fewer than five fields falls into the outer catch.
                         string destinationsessionversion = map["BODY"].ToString().Split('|')[4];
@@ -116,8 +116,8 @@ namespace JaldaNix
                     {
                         // A server-supplied error reply is passed through unchanged so the caller
                         // sees the original cause.
-                        if (ret.StartsWith("Error!!", StringComparison.Ordinal))
-                            return ret;
+                        if (reply.StartsWith("Error!!", StringComparison.Ordinal))
+                            return reply;
                         return "Error!! The response from the Token Server could not be validated, Contact Support";
                     }
                 }

@@ -16,7 +16,7 @@ namespace JaldaNix
         #region v11 Code
         public string FetchAccessTokenFromAuthzServer(string destination, string refreshtoken)
         {
-            string decodedstring = ValidateTokenUsingSharedKey(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
+            string sessionpayload = ValidateTokenUsingSharedKey(sessiontoken, GetUserAuthSharedkeyFromJWT(sessiontoken));
             bool error = false;
             dynamic obj = null;
             string loginToken = "";
@@ -25,7 +25,7 @@ namespace JaldaNix
             string uak = "";
             try
             {
-                obj = JsonConvert.DeserializeObject<dynamic>(decodedstring);
+                obj = JsonConvert.DeserializeObject<dynamic>(sessionpayload);
                 loginToken = GetLoginTokenFromJWT(sessiontoken);
                 tokenserver = obj["tokenserver"];
                 tokenserversharedkey = obj["tokenserversharedkey"];
@@ -49,12 +49,12 @@ namespace JaldaNix
                     AddPayloadItem("EncryptedClaim", encryptedmessage);
                     AddPayloadItem("Request", "fetch-access-token");
                     AddPayloadItem("Destination", destination);
-                    var tosend = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken),
+                    var requestjwt = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken),
                         tokenserversharedkey, clientid, Get512Hash(loginToken));
                     string reply = "";
                     for (int i = 0; ((reply == "") && (i < 2)); i++)
                     {
-                        reply = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-access-token", tosend, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                        reply = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-access-token", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
                         if (reply == "")
                             Thread.Sleep(3000);
                     }

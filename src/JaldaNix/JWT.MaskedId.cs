@@ -56,13 +56,13 @@ namespace JaldaNix
                     AddPayloadItem("ProtectionHash", protectionhash);
                     AddPayloadItem("ClientScope", FetchClientScope());
 
-                    string jwtTosend = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), sharedkey, clientid, Get512Hash(logintoken));
+                    string requestjwt = CreateEncryptedJWTTokenUsingSharedKeyWithClientId(tokenserver, 2, GetKGTFromJWT(sessiontoken), sharedkey, clientid, Get512Hash(logintoken));
 
-                    string httpResult = "";
-                    for(var retrycount= 0; httpResult =="" && retrycount < 2; retrycount++)
+                    string reply = "";
+                    for(var retrycount= 0; reply =="" && retrycount < 2; retrycount++)
                     {
-                        httpResult = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-userid", jwtTosend, "").ConfigureAwait(false).GetAwaiter().GetResult();
-                        if(httpResult == "")
+                        reply = PerformHttpWebRequest("", tokenserverurl + "/api/fetch-encrypted-userid", requestjwt, "").ConfigureAwait(false).GetAwaiter().GetResult();
+                        if(reply == "")
                         {
                             Thread.Sleep(3000);
                         }
@@ -70,12 +70,12 @@ namespace JaldaNix
 
                     try
                     {
-                        payload = JsonConvert.DeserializeObject(ValidateTokenUsingSharedKey(httpResult, sharedkey));
+                        payload = JsonConvert.DeserializeObject(ValidateTokenUsingSharedKey(reply, sharedkey));
                         return payload["BODY"].ToString();
                     }
                     catch
                     {
-                        return httpResult;
+                        return reply;
                     }
                 }
                 else

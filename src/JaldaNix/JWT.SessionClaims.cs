@@ -213,10 +213,10 @@ namespace JaldaNix
                             {
                                 try
                                 {
-                                    Dictionary<string, object> jsonpayload2 = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256));
-                                    PayloadToken = fetchbody(HEClient.DecryptMessageUsingSharedKey(jsonpayload2.GetValueOrDefault("encrypted").ToString(), ServerFetchedSharedKey));
-                                    dynamic jsonpayload3 = JsonConvert.DeserializeObject(PayloadToken);
-                                    if (jsonpayload3["signingkeyhash"].ToString().Trim() == Get512EncodedHash(signingkey).Trim())
+                                    Dictionary<string, object> securedpayload = JsonConvert.DeserializeObject<Dictionary<string, object>>(Jose.JWT.Decode(token, System.Text.Encoding.UTF8.GetBytes(signingkey), JwsAlgorithm.HS256));
+                                    PayloadToken = fetchbody(HEClient.DecryptMessageUsingSharedKey(securedpayload.GetValueOrDefault("encrypted").ToString(), ServerFetchedSharedKey));
+                                    dynamic payloadobj = JsonConvert.DeserializeObject(PayloadToken);
+                                    if (payloadobj["signingkeyhash"].ToString().Trim() == Get512EncodedHash(signingkey).Trim())
                                     {
                                         return PayloadToken;
                                     }

@@ -28,11 +28,8 @@ namespace JaldaNix
             // Only "n" and "e" are read; other JWK members are ignored, and a missing member
             // leaves null, which fails in the Replace call.
             var jwkData = JsonConvert.DeserializeObject<JwkData>(jwkPublicKeyJson);
-            var n = jwkData.Modulus;
-            var e = jwkData.Exponent;
-
-            var modulus = UrlSafeBase64ToStandardBase64(n);
-            var exponent = UrlSafeBase64ToStandardBase64(e);
+            var modulus = UrlSafeBase64ToStandardBase64(jwkData.Modulus);
+            var exponent = UrlSafeBase64ToStandardBase64(jwkData.Exponent);
 
             var rsaParameters = new RSAParameters
             {
